@@ -84,6 +84,7 @@ public sealed class Compiler
     public readonly Emitter Out = new();
     private readonly List<(string Cont, string Brk)> _loops = [];
     private readonly List<string> _switchExits = [];
+    private readonly Dictionary<SCase, string> _caseLabels = [];
 
     private readonly Dictionary<string, (int Offset, int TypeId)> _scriptLocals = [];
 
@@ -284,6 +285,12 @@ public sealed class Compiler
             case SWhile wh:
                 While(wh);
                 return;
+            case SSwitch sw:
+                Switch(sw);
+                return;
+            case SCase sc when _caseLabels.TryGetValue(sc, out string? caseLabel):
+                Out.Mark(caseLabel);
+                return;
         }
         throw new CompileError($"cannot emit statement {s.GetType().Name}");
     }
@@ -393,6 +400,36 @@ public sealed class Compiler
         {
             Block(s.ThenBody);
         }
+        Out.Mark(end);
+    }
+
+    /// <summary>
+    /// One test a case, in order: the switch value, the case value, EQUAL and a JUMPTRUESP to
+    /// the case's label; then a jump to the default, or past the switch when there is none.
+    /// The body follows with each label where its case stands, so cases fall through.
+    /// </summary>
+    public void Switch(SSwitch s)
+    {
+        string end = Label("endswitch");
+        string? fallback = null;
+        foreach (var c in s.Body.OfType<SCase>())
+        {
+            string label = Label(c.Value == null ? "default" : "case");
+            _caseLabels[c] = label;
+            if (c.Value == null)
+            {
+                fallback = label;
+                continue;
+            }
+            ExprOf(s.Value);
+            ExprOf((Expr)c.Value);
+            Out.Keyword(Tables.K["KEYWORD_EQUAL"]);
+            Out.Jump(Tables.K["KEYWORD_JUMPTRUESP"], label);
+        }
+        Out.Jump(Tables.K["KEYWORD_JUMP"], fallback ?? end);
+        _switchExits.Add(end);
+        Block(s.Body);
+        _switchExits.RemoveAt(_switchExits.Count - 1);
         Out.Mark(end);
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using TeldeLin.Core;
+using Index = TeldeLin.Core.Index;
 
 namespace TeldeLin.Compiler
 {
