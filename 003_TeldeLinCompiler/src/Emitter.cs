@@ -422,7 +422,7 @@ public sealed class Compiler
                 continue;
             }
             ExprOf(s.Value);
-            ExprOf((Expr)c.Value);
+            ExprOf((Expr)c.Value!);
             Out.Keyword(Tables.K["KEYWORD_EQUAL"]);
             Out.Jump(Tables.K["KEYWORD_JUMPTRUESP"], label);
         }

@@ -29,11 +29,12 @@ public sealed class SettingsWindowTests : IDisposable
 
     private string Ini => Path.Combine(_home, "irisEng", "settings.ini");
 
-    private T Find<T>(string name) where T : Control => _window.FindControl<T>(name)!;
+    private T Find<T>(string name, Window? window = null) where T : Control => (window ?? _window).FindControl<T>(name)!;
 
-    private string Status => Find<TextBlock>("StatusText").Text!;
+    private string Status(Window? window = null) => Find<TextBlock>("StatusText", window).Text!;
 
-    private void Click(string button) => Find<Button>(button).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    private void Click(string button, Window? window = null) =>
+        Find<Button>(button, window).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private MainWindow Reopen(string ini)
     {
@@ -46,7 +47,7 @@ public sealed class SettingsWindowTests : IDisposable
     public void ANewWindowFindsNoSettingsAndListsTheScreen()
     {
         _window.Show();
-        Assert.Equal("No settings found.", Status);
+        Assert.Equal("No settings found.", Status());
         Assert.Same(RendererChoice.OpenGL, Find<ComboBox>("RendererBox").SelectedItem);
         Assert.NotEmpty(Find<ComboBox>("AdapterBox").Items);
         Assert.Same(ShowAs.BorderlessFullscreen, Find<ComboBox>("ShowBox").SelectedItem);
@@ -64,7 +65,7 @@ public sealed class SettingsWindowTests : IDisposable
         modes.SelectedItem = modes.Items.Single(m => m!.ToString() == "640 x 480");
         Click("SaveButton");
 
-        Assert.Equal("Settings saved.", Status);
+        Assert.Equal("Settings saved.", Status());
         Assert.Equal(1, Settings.ReadDisplayValue(Settings.Windowed));
         Assert.Equal(0, Settings.ReadDisplayValue(Settings.Borderless));
         Assert.Equal(640, Settings.ReadDisplayValue(Settings.Width));
@@ -77,25 +78,25 @@ public sealed class SettingsWindowTests : IDisposable
     public void AWindowedSettingIsShownLoadedAndDefaultsUndoIt()
     {
         var window = Reopen("[display]\nwindowed = 1\nwidth = 640\nheight = 480\n");
-        Assert.Equal("Settings loaded.", window.FindControl<TextBlock>("StatusText")!.Text);
-        Assert.Same(ShowAs.InAWindow, window.FindControl<ComboBox>("ShowBox")!.SelectedItem);
-        Assert.Equal("640 x 480", window.FindControl<ComboBox>("ModeBox")!.SelectedItem!.ToString());
+        Assert.Equal("Settings loaded.", Status(window));
+        Assert.Same(ShowAs.InAWindow, Find<ComboBox>("ShowBox", window).SelectedItem);
+        Assert.Equal("640 x 480", Find<ComboBox>("ModeBox", window).SelectedItem!.ToString());
 
-        window.FindControl<Button>("DefaultsButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.Same(ShowAs.BorderlessFullscreen, window.FindControl<ComboBox>("ShowBox")!.SelectedItem);
-        Assert.False(window.FindControl<ComboBox>("ModeBox")!.IsVisible);
-        Assert.Equal("Defaults selected.", window.FindControl<TextBlock>("StatusText")!.Text);
+        Click("DefaultsButton", window);
+        Assert.Same(ShowAs.BorderlessFullscreen, Find<ComboBox>("ShowBox", window).SelectedItem);
+        Assert.False(Find<ComboBox>("ModeBox", window).IsVisible);
+        Assert.Equal("Defaults selected.", Status(window));
     }
 
     [AvaloniaFact]
     public void BorderlessKeepsTheSavedSize()
     {
         var window = Reopen("[display]\nwindowed = 0\nborderless = 0\nwidth = 800\nheight = 600\nrefresh = 75\n[render]\nbackend = d3d9\n");
-        Assert.Same(ShowAs.ExclusiveFullscreen, window.FindControl<ComboBox>("ShowBox")!.SelectedItem);
+        Assert.Same(ShowAs.ExclusiveFullscreen, Find<ComboBox>("ShowBox", window).SelectedItem);
         // Direct3D 9 is not offered here, so the first renderer there is stands in for it.
-        Assert.Same(RendererChoice.OpenGL, window.FindControl<ComboBox>("RendererBox")!.SelectedItem);
-        window.FindControl<ComboBox>("ShowBox")!.SelectedItem = ShowAs.BorderlessFullscreen;
-        window.FindControl<Button>("SaveButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Same(RendererChoice.OpenGL, Find<ComboBox>("RendererBox", window).SelectedItem);
+        Find<ComboBox>("ShowBox", window).SelectedItem = ShowAs.BorderlessFullscreen;
+        Click("SaveButton", window);
         Assert.Equal(800, Settings.ReadDisplayValue(Settings.Width));
         Assert.Equal(75, Settings.ReadDisplayValue(Settings.Refresh));
         Assert.Equal(1, Settings.ReadDisplayValue(Settings.Borderless));

@@ -1,3 +1,4 @@
+using TeldeLin.Compiler;
 using TeldeLin.Core;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +27,8 @@ public sealed class Cli : IDisposable
         var (o, e) = (new StringWriter(), new StringWriter());
         Console.SetOut(o);
         Console.SetError(e);
+        // Each run starts as a new process would, with neither setting in its environment.
+        Sources.VarDir = Sources.KeyTablePath = null;
         try { return TeldeLin.Cli.Program.Main(args); }
         finally
         {

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using TeldeLin.Compiler;
 using TeldeLin.Core;
 
 namespace TeldeLin.Tests;
@@ -112,7 +111,6 @@ public class FuncTests
     {
         using var cli = Game();
         var src = cli.Write("a.fct", "int i;\n");
-        Sources.VarDir = null;
         Assert.Equal(1, cli.Run("func", src, cli.Path("a.ofc"), "--model", "2A000000"));
         Assert.Contains("model 0x2A000000 needs the directory", cli.Err);
         Assert.Equal(1, cli.Run("func", src, cli.Path("a.ofc"), "--model", "2C000000", "--vars", cli.Path("vars")));
