@@ -17,13 +17,16 @@ public static class Sources
     public static string? KeyTablePath { get; set; } = Environment.GetEnvironmentVariable("IRISENG_AI_KEYS");
 
     // Each table is read once per process and path, so a batch reads it once for all its files.
-    private static readonly Dictionary<string, VarFile> VarTables = new();
-    private static readonly Dictionary<string, Dictionary<string, List<int>>> KeyTables = new();
+    private static readonly Dictionary<(string Dir, int Model), VarFile> VarTables = new();
+    private static readonly Dictionary<string, KeyTable> KeyTables = new();
+
+    /// <summary>The key table: each name's keys in file order, and every key it lists.</summary>
+    private sealed record KeyTable(Dictionary<string, List<int>> ByName, HashSet<int> All);
 
     /// <summary>Compile <paramref name="source"/> and write its image to <paramref name="dest"/>.</summary>
     public static (int Nodes, byte[] Blob) Build(string source, string dest, int? model, Dictionary<int, int> refs)
     {
-        var keys = KeyTable();
+        var keys = LoadKeyTable();
         var fn = Fct.ParseFunction(Cp1252.ReadFileText(source), Path.GetFileNameWithoutExtension(source),
             Hooks(model, refs, keys));
         var nodes = Comp.CompileFunction(fn);
@@ -34,17 +37,16 @@ public static class Sources
         return (nodes.Count, blob);
     }
 
-    private static ParseHooks Hooks(int? model, Dictionary<int, int> refs, Dictionary<string, List<int>> keys)
+    private static ParseHooks Hooks(int? model, Dictionary<int, int> refs, KeyTable keys)
     {
-        var known = keys.Values.SelectMany(k => k).ToHashSet();
         var hooks = new ParseHooks
         {
-            NameCandidates = name => keys.TryGetValue(name, out var k) ? k : [],
+            NameCandidates = name => keys.ByName.TryGetValue(name, out var k) ? k : [],
             UltraVar = (key, name) => refs.TryGetValue(key, out int used)
                 && ModelTable(used, keys).Variables.LastOrDefault(v => v.Name == name) is { } v
                     ? ((int)v.Offset, (int)v.TypeId)
                     : null,
-            KeyType = (key, _) => known.Contains(key) ? Tables.T["TYPE_FUNCTIONREF"]
+            KeyType = (key, _) => keys.All.Contains(key) ? Tables.T["TYPE_FUNCTIONREF"]
                 : refs.ContainsKey(key) ? Tables.T["TYPE_GAMEOBJECT"]
                 : key == model || refs.ContainsValue(key) ? Tables.T["TYPE_MODEL"]
                 : null,
@@ -68,37 +70,37 @@ public static class Sources
     }
 
     /// <summary>The variable table of a model: the .var file in VarDir named by its key.</summary>
-    private static VarFile ModelTable(int model, Dictionary<string, List<int>> keys)
+    private static VarFile ModelTable(int model, KeyTable keys)
     {
         if (string.IsNullOrEmpty(VarDir))
             throw new InvalidOperationException(
                 $"model 0x{model:X8} needs the directory of .var files (--vars or IRISENG_AI_VARS)");
-        string? path = Directory.EnumerateFiles(VarDir, "*.*")
+        string dir = Path.GetFullPath(VarDir);
+        if (VarTables.TryGetValue((dir, model), out var table))
+            return table;
+        string? path = Directory.EnumerateFiles(dir, "*.*")
             .FirstOrDefault(p => Path.GetExtension(p).Equals(".var", StringComparison.OrdinalIgnoreCase)
                                  && HexKey(Path.GetFileNameWithoutExtension(p)) == model);
         if (path == null)
             throw new InvalidOperationException($"no variable table for model 0x{model:X8} in {VarDir}");
-        if (!VarTables.TryGetValue(path, out var table))
-        {
-            // A model's track lines name behaviours, which the key table resolves.
-            Func<string, object> resolve = name => keys.TryGetValue(name, out var k)
-                ? k.Select(x => (object)(long)(uint)x).ToList()
-                : null!;
-            table = VarParse.Parse(Cp1252.ReadFileText(path), Path.GetFileNameWithoutExtension(path), resolve);
-            VarTables[path] = table;
-        }
+        // A model's track lines name behaviours, which the key table resolves.
+        Func<string, object> resolve = name => keys.ByName.TryGetValue(name, out var k)
+            ? k.Select(x => (object)(long)(uint)x).ToList()
+            : null!;
+        table = VarParse.Parse(Cp1252.ReadFileText(path), Path.GetFileNameWithoutExtension(path), resolve);
+        VarTables[(dir, model)] = table;
         return table;
     }
 
     /// <summary>Behaviour keys by name, from the file at KeyTablePath; empty when none is set.</summary>
-    private static Dictionary<string, List<int>> KeyTable()
+    private static KeyTable LoadKeyTable()
     {
         if (string.IsNullOrEmpty(KeyTablePath))
-            return new Dictionary<string, List<int>>();
+            return new KeyTable([], []);
         string path = Path.GetFullPath(KeyTablePath);
         if (KeyTables.TryGetValue(path, out var table))
             return table;
-        table = new Dictionary<string, List<int>>();
+        table = new KeyTable([], []);
         foreach (string line in File.ReadAllLines(path))
         {
             // Split as a batch plan is, so a plan serves as a key table.
@@ -110,10 +112,11 @@ public static class Sources
             string name = f[1].Trim();
             if (name.EndsWith(".fct", StringComparison.OrdinalIgnoreCase))
                 name = name[..^4];
-            if (!table.TryGetValue(name, out var list))
-                table[name] = list = new List<int>();
+            if (!table.ByName.TryGetValue(name, out var list))
+                table.ByName[name] = list = new List<int>();
             if (!list.Contains(key))
                 list.Add(key);
+            table.All.Add(key);
         }
         KeyTables[path] = table;
         return table;
