@@ -769,7 +769,7 @@ public static class Fct
             localList.Add(s);
         }
 
-        return new Function(name, body, localList, globals.NextOffset, decls: decls)
+        return new Function(name, body, localList, globals.HighWater, decls: decls)
         {
             Strings = p.Strings.ToArray(),
         };

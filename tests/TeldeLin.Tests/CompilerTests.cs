@@ -47,9 +47,10 @@ public class FuncTests
     public void FuncImageReadsBack()
     {
         using var cli = new Cli();
-        var s = cli.Func("int i;\nvector v;\nstring s;\ns = \"hello\";\nif (i > 2) {\n    i = 3;\n} else {\n    i = 4;\n}\n");
+        var s = cli.Func("int i;\nvector v;\nstring s;\ns = \"hello\";\nif (i > 2) {\n    int j;\n    j = 3;\n    i = j;\n} else {\n    i = 4;\n}\n");
         Assert.Contains("bytes", cli.Out);
-        Assert.Equal(20, s.LocalStackSize);
+        // j, declared in the then block, ends at 24 after its offset is given back.
+        Assert.Equal(24, s.LocalStackSize);
         Assert.Equal("CATEG_ENDTREE", s.Nodes[^1].CategName);
         Assert.Single(s.Nodes, n => n.IsEndtree);
         Assert.Equal(s.Nodes.Count, s.DbgNodes.Count);
