@@ -141,8 +141,9 @@ public sealed class Reader
 
     public byte[] Take(int n)
     {
-        // Rejects negative lengths before any copy, and Pos does not move when a read fails.
-        if (n < 0 || Pos + n > Data.Length)
+        // Rejects negative lengths before any copy, and Pos does not move when a read fails. The
+        // length is set against what remains, so a huge n cannot overflow past the check.
+        if (n < 0 || n > Data.Length - Pos)
             throw new ParseError($"read of {n} bytes at offset {Pos} runs past end " +
                                  $"({Data.Length} bytes total)");
         var b = new byte[n];

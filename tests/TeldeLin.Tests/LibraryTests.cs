@@ -39,5 +39,6 @@ public class LibraryTests
     {
         Assert.Throws<ParseError>(() => Binfmt.ParseFunction([1, 0, 0]));
         Assert.Throws<ParseError>(() => Binfmt.ParseFunction([0, 0, 0, 0, 3, 0, 0, 0, 1, 2, 3]));
+        Assert.Throws<ParseError>(() => Binfmt.ParseFunction([0, 0, 0, 0, 0xf8, 0xff, 0xff, 0x7f, 0, 0, 0, 0]));
     }
 }
