@@ -76,7 +76,7 @@ internal static class Prim {
 
     internal static Match? MatchAt(Regex rx, string s) {
         Match m = rx.Match(s);
-        return m.Success ? m : null;
+        return m.Success && m.Index == 0 ? m : null;
     }
 
     internal static Match? Search(Regex rx, string s) {
