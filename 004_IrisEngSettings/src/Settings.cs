@@ -105,7 +105,13 @@ internal static class Settings
             if (eq < 0)
                 continue;
 
-            values[line.Substring(0, eq).Trim()] = Unquote(line.Substring(eq + 1).Trim());
+            // The first ';' or '#' after the '=' starts a trailing comment, as in ReplaceValue.
+            string value = line.Substring(eq + 1);
+            int commentAt = value.IndexOfAny(new[] { ';', '#' });
+            if (commentAt >= 0)
+                value = value.Substring(0, commentAt);
+
+            values[line.Substring(0, eq).Trim()] = Unquote(value.Trim());
         }
 
         return values;

@@ -114,6 +114,7 @@ public sealed class SettingsWindowTests : IDisposable
             "borderless = 0\r\nheight     = 600\r\nrefresh    = 0\r\n\r\n[sound]\r\nvolume = 5\r\n\r\n[render]\r\nbackend    = opengl\r\n",
             File.ReadAllText(Ini));
         Assert.Equal(77, Settings.ReadDisplayValue(Settings.ZBufferDepth));
+        Assert.Equal(800, Settings.ReadDisplayValue(Settings.Width));
     }
 
     public void Dispose()
