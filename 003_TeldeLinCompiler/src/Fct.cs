@@ -206,10 +206,11 @@ public static class Fct
             }
 
             bool hasPunct = false;
-            // Longest first, so <<= wins over << and <, and &&sp wins over &&.
+            // Longest first, so <<= wins over << and <, and &&sp wins over && unless a name goes
+            // on, as in &&speed.
             foreach (string p in Punct)
             {
-                if (StartsWithAt(src, p, i))
+                if (StartsWithAt(src, p, i) && !(p == "&&sp" && i + 4 < n && (char.IsLetterOrDigit(src[i + 4]) || src[i + 4] == '_')))
                 {
                     toks.Add(new Token("punct", p, line));
                     i += p.Length;

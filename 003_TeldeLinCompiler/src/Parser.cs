@@ -743,7 +743,9 @@ namespace TeldeLin.Compiler
                 while (Accept("["))
                 {
                     // Array dimensions must be integer literals.
-                    dims.Add((int)(long)Tok.Value!);
+                    if (Tok.Value is not long dim)
+                        throw new FctParseError("array dimension is not an integer: " + Fct.Repr(Tok.Text!), Tok.Line);
+                    dims.Add((int)dim);
                     I++;
                     Take("]");
                 }
@@ -770,9 +772,10 @@ namespace TeldeLin.Compiler
                 var tok = Tok;
                 if (tok.Kind == "end") throw new FctParseError("unterminated initialiser", tok.Line);
                 // The scan stops before a depth-zero `;` or `,` without taking it, so the
-                // declarator loop sees the comma. `int a = f(1, 2), b;` keeps "f ( 1 , 2 )".
-                if (tok.Text == "(") depth++;
-                else if (tok.Text == ")") depth--;
+                // declarator loop sees the comma. `int a = f(1, 2), b;` keeps "f ( 1 , 2 )", and
+                // `int a[2] = {1, 2};` keeps "{ 1 , 2 }".
+                if (tok.Text is "(" or "{") depth++;
+                else if (tok.Text is ")" or "}") depth--;
                 else if (depth == 0 && (tok.Text == ";" || tok.Text == ",")) break;
                 I++;
             }

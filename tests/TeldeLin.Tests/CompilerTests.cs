@@ -62,6 +62,9 @@ public class FuncTests
         var test = s.Nodes.Single(n => n.IsKeyword("KEYWORD_JUMPFALSESP"));
         Assert.Equal(4, s.Nodes[test.Target() + 1].LParam);
         Assert.Equal(s.Nodes.Count - 1, s.Nodes.Single(n => n.IsKeyword("KEYWORD_JUMP")).Target());
+
+        // The commas of a braced initialiser stay inside it; a[3] is a 4-byte header and 12 bytes.
+        Assert.Equal(["0 int a", "16 int b"], cli.Func("int a[3] = {1, 2, 3}, b;\n").Locals.Select(l => $"{l.Offset} {l.TypeName} {l.Name}"));
     }
 
     private static Cli Game()
