@@ -79,9 +79,11 @@ internal static class Batch
         if (!string.IsNullOrEmpty(keys)) TeldeLin.Compiler.Sources.KeyTablePath = keys!;
 
         var log = OpenAppend(logPath);
-        var fail = OpenAppend(failLog);
+        StreamWriter? fail = null;
         try
         {
+            // Opened inside the try, so the main log is closed when the fail log cannot be opened.
+            fail = OpenAppend(failLog);
             int varsBuilt = 0, varsFailed = 0, funcsBuilt = 0, funcsFailed = 0, mismatches = 0;
             var built = new List<string>();
 
