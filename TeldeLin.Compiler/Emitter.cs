@@ -41,7 +41,7 @@ public sealed class Emitter
 
     public int Keyword(int kid, int lParam = 0)
     {
-        return Emit(Tables.C["CATEG_KEYWORD"], lParam, kid);
+        return Emit(Tables.Categories["CATEG_KEYWORD"], lParam, kid);
     }
 
     public int Jump(int kid, string label)
@@ -126,7 +126,7 @@ public sealed class Compiler
     private void FoldedZeros(Expr e)
     {
         for (int i = 0; i < e.FoldedZeros; i++)
-            Out.Emit(Tables.C["CATEG_TYPE"], 0, Tables.T["TYPE_INT"]);
+            Out.Emit(Tables.Categories["CATEG_TYPE"], 0, Tables.Types["TYPE_INT"]);
     }
 
     public void ExprOf(Expr e)
@@ -150,7 +150,7 @@ public sealed class Compiler
             case UltraVar u:
                 FoldedZeros(u);
                 ExprOf(u.Receiver);
-                Out.Keyword(Tables.K["KEYWORD_ULTRA"]);
+                Out.Keyword(Tables.Keywords["KEYWORD_ULTRA"]);
                 var (uc, ui, uk) = Raw(u);
                 Out.Emit(uc, ui, uk);
                 return;
@@ -163,7 +163,7 @@ public sealed class Compiler
                 if (ix.Base is UltraVar bu)
                 {
                     ExprOf(bu.Receiver);
-                    Out.Keyword(Tables.K["KEYWORD_ULTRA"]);
+                    Out.Keyword(Tables.Keywords["KEYWORD_ULTRA"]);
                 }
                 var (bc, bi, bk) = Raw(ix.Base);
                 Out.Emit(bc, bi, bk);
@@ -181,7 +181,7 @@ public sealed class Compiler
                     // right operand and the operator keyword.
                     string end = Label("sc");
                     ExprOf(b.Left);
-                    Out.Jump(b.Op == "&&" ? Tables.K["KEYWORD_JUMPFALSE"] : Tables.K["KEYWORD_JUMPTRUE"], end);
+                    Out.Jump(b.Op == "&&" ? Tables.Keywords["KEYWORD_JUMPFALSE"] : Tables.Keywords["KEYWORD_JUMPTRUE"], end);
                     ExprOf(b.Right);
                     Out.Keyword(b.Kid ?? Comp.OpId(b.Op, "binary"));
                     Out.Mark(end);
@@ -205,11 +205,11 @@ public sealed class Compiler
     {
         // A pseudo-call name whose keyword is absent from the table falls through to ordinary
         // function lookup.
-        if (PseudoCalls.TryGetValue(e.Name, out string? kw) && Tables.K.ContainsKey(kw))
+        if (PseudoCalls.TryGetValue(e.Name, out string? kw) && Tables.Keywords.ContainsKey(kw))
         {
             foreach (var a in e.Args)
                 ExprOf(a);
-            Out.Keyword(Tables.K[kw]);
+            Out.Keyword(Tables.Keywords[kw]);
             return;
         }
 
@@ -230,9 +230,9 @@ public sealed class Compiler
         if (e.Receiver != null)
         {
             ExprOf(e.Receiver);
-            Out.Keyword(Tables.K["KEYWORD_ULTRA"]);
+            Out.Keyword(Tables.Keywords["KEYWORD_ULTRA"]);
         }
-        Out.Emit(Tables.C["CATEG_FUNCTION"], 0, fid.Value);
+        Out.Emit(Tables.Categories["CATEG_FUNCTION"], 0, fid.Value);
     }
 
     public void Block(IEnumerable<Stmt> stmts)
@@ -277,7 +277,7 @@ public sealed class Compiler
                 Out.Mark(lab.Name);
                 return;
             case SGoto g:
-                Out.Jump(g.Kid ?? Tables.K["KEYWORD_JUMP"], g.Label);
+                Out.Jump(g.Kid ?? Tables.Keywords["KEYWORD_JUMP"], g.Label);
                 return;
             case SIf si:
                 If(si);
@@ -311,13 +311,13 @@ public sealed class Compiler
             slot = (local.Offset, local.TypeId);
         if (slot == null)
             throw new CompileError($"no slot recorded for array {s.Name}");
-        int tyVoid = Tables.T["TYPE_INT"];
+        int tyVoid = Tables.Types["TYPE_INT"];
         // For example, dims [3, 4] at slot (8, t) emit TYPE 3, TYPE 4, TYPE 2, and then
         // INITLOCALVARARRAY 8, t.
         foreach (var dim in s.Dims)
-            Out.Emit(Tables.C["CATEG_TYPE"], dim, tyVoid);
-        Out.Emit(Tables.C["CATEG_TYPE"], s.Dims.Count, tyVoid);
-        Out.Emit(Tables.C["CATEG_INITLOCALVARARRAY"], slot.Value.Item1, slot.Value.Item2);
+            Out.Emit(Tables.Categories["CATEG_TYPE"], dim, tyVoid);
+        Out.Emit(Tables.Categories["CATEG_TYPE"], s.Dims.Count, tyVoid);
+        Out.Emit(Tables.Categories["CATEG_INITLOCALVARARRAY"], slot.Value.Item1, slot.Value.Item2);
     }
 
     public void KeywordStmt(SKeyword s)
@@ -328,12 +328,12 @@ public sealed class Compiler
             // JUMPFF to the innermost loop's test position.
             if (_switchExits.Count > 0)
             {
-                Out.Jump(Tables.K["KEYWORD_JUMP"], _switchExits[^1]);
+                Out.Jump(Tables.Keywords["KEYWORD_JUMP"], _switchExits[^1]);
                 return;
             }
             if (_loops.Count > 0)
             {
-                Out.Jump(Tables.K["KEYWORD_JUMPFF"], _loops[^1].Brk);
+                Out.Jump(Tables.Keywords["KEYWORD_JUMPFF"], _loops[^1].Brk);
                 return;
             }
             throw new CompileError("break outside a loop or switch");
@@ -344,7 +344,7 @@ public sealed class Compiler
                 throw new CompileError("continue outside a loop");
             // The continue target differs by loop: the top of a while, the DURING keyword of a
             // during loop, and the tail jump of a for loop, which leads on to the step.
-            Out.Jump(Tables.K["KEYWORD_JUMP"], _loops[^1].Cont);
+            Out.Jump(Tables.Keywords["KEYWORD_JUMP"], _loops[^1].Cont);
             return;
         }
         Out.Keyword(Comp.PlainKeyword(s.Word));
@@ -387,12 +387,12 @@ public sealed class Compiler
         foreach (var op in chain)
         {
             ExprOf(op);
-            Out.Jump(Tables.K["KEYWORD_JUMPFALSESP"], skip);
+            Out.Jump(Tables.Keywords["KEYWORD_JUMPFALSESP"], skip);
         }
         if (s.ElseBody.Count > 0)
         {
             Block(s.ThenBody);
-            Out.Jump(Tables.K["KEYWORD_JUMP"], end);
+            Out.Jump(Tables.Keywords["KEYWORD_JUMP"], end);
             Out.Mark(skip);
             Block(s.ElseBody);
         }
@@ -423,10 +423,10 @@ public sealed class Compiler
             }
             ExprOf(s.Value);
             ExprOf((Expr)c.Value!);
-            Out.Keyword(Tables.K["KEYWORD_EQUAL"]);
-            Out.Jump(Tables.K["KEYWORD_JUMPTRUESP"], label);
+            Out.Keyword(Tables.Keywords["KEYWORD_EQUAL"]);
+            Out.Jump(Tables.Keywords["KEYWORD_JUMPTRUESP"], label);
         }
-        Out.Jump(Tables.K["KEYWORD_JUMP"], fallback ?? end);
+        Out.Jump(Tables.Keywords["KEYWORD_JUMP"], fallback ?? end);
         _switchExits.Add(end);
         Block(s.Body);
         _switchExits.RemoveAt(_switchExits.Count - 1);
@@ -441,18 +441,18 @@ public sealed class Compiler
         // The condition is emitted once, before DURINGINIT. The META back jump returns to the
         // DURING keyword, not to the condition.
         ExprOf(s.Cond);
-        Out.Keyword(Tables.K["KEYWORD_DURINGINIT"]);
+        Out.Keyword(Tables.Keywords["KEYWORD_DURINGINIT"]);
         Out.Mark(cont);
-        Out.Keyword(Tables.K["KEYWORD_DURING"]);
+        Out.Keyword(Tables.Keywords["KEYWORD_DURING"]);
         Out.Mark(test);
-        Out.Jump(Tables.K["KEYWORD_JUMPFALSESP"], brk);
+        Out.Jump(Tables.Keywords["KEYWORD_JUMPFALSESP"], brk);
         // Each loop records its test position as its break label, just ahead of its JUMPFALSESP
         // exit. A break inside the body therefore lands on that exit jump rather than past the
         // loop.
         _loops.Add((cont, test));
         Block(s.Body);
         _loops.RemoveAt(_loops.Count - 1);
-        Out.Jump(Tables.K["KEYWORD_META"], cont);
+        Out.Jump(Tables.Keywords["KEYWORD_META"], cont);
         Out.Mark(brk);
     }
 
@@ -469,11 +469,11 @@ public sealed class Compiler
         Out.Mark(cont);
         ExprOf(s.Cond);
         Out.Mark(test);
-        Out.Jump(Tables.K["KEYWORD_JUMPFALSESP"], brk);
+        Out.Jump(Tables.Keywords["KEYWORD_JUMPFALSESP"], brk);
         _loops.Add((cont, test));
         Block(s.Body);
         _loops.RemoveAt(_loops.Count - 1);
-        int backward = s.Keyword is "meta" or "during" ? Tables.K["KEYWORD_META"] : Tables.K["KEYWORD_JUMP"];
+        int backward = s.Keyword is "meta" or "during" ? Tables.Keywords["KEYWORD_META"] : Tables.Keywords["KEYWORD_JUMP"];
         Out.Jump(backward, cont);
         Out.Mark(brk);
     }
@@ -492,18 +492,18 @@ public sealed class Compiler
         Out.Mark(cond);
         ExprOf(s.Cond);
         Out.Mark(test);
-        Out.Jump(Tables.K["KEYWORD_JUMPFALSESP"], brk);
-        Out.Jump(Tables.K["KEYWORD_JUMP"], body);
+        Out.Jump(Tables.Keywords["KEYWORD_JUMPFALSESP"], brk);
+        Out.Jump(Tables.Keywords["KEYWORD_JUMP"], body);
         Out.Mark(step);
         Block(s.Step);
-        Out.Jump(Tables.K["KEYWORD_JUMP"], cond);
+        Out.Jump(Tables.Keywords["KEYWORD_JUMP"], cond);
         Out.Mark(body);
         string bodyEnd = Label("fortail");
         _loops.Add((bodyEnd, test));
         Block(s.Body);
         _loops.RemoveAt(_loops.Count - 1);
         Out.Mark(bodyEnd);
-        Out.Jump(Tables.K["KEYWORD_JUMP"], step);
+        Out.Jump(Tables.Keywords["KEYWORD_JUMP"], step);
         Out.Mark(brk);
     }
 }

@@ -365,7 +365,7 @@ public static class Fct
     {
         // An unlisted word is tried as TYPE_ plus its upper-case form, so void looks up TYPE_VOID.
         string key = SourceTypes.TryGetValue(name, out string? k) ? k : "TYPE_" + name.ToUpperInvariant();
-        if (T.TryGetValue(key, out int id))
+        if (Types.TryGetValue(key, out int id))
         {
             return id;
         }
@@ -385,7 +385,7 @@ public static class Fct
     /// Snapshot taken at type initialization, in enumeration order. Where ids are shared, the first
     /// key wins in both TypeName and TypeSize.
     /// </summary>
-    private static readonly List<KeyValuePair<string, int>> TypeNamesInOrder = T.ToList();
+    private static readonly List<KeyValuePair<string, int>> TypeNamesInOrder = Types.ToList();
 
     /// <summary>Type id back to the source declaration word (falls back to <c>int</c>).</summary>
     public static string TypeName(int typeId)
@@ -607,7 +607,7 @@ public static class Fct
         // Returns the first source word, in SourceTypes order, whose id matches.
         foreach (KeyValuePair<string, string> kv in SourceTypes)
         {
-            if (T.TryGetValue(kv.Value, out int id) && id == typeId)
+            if (Types.TryGetValue(kv.Value, out int id) && id == typeId)
             {
                 return kv.Key;
             }
@@ -627,11 +627,11 @@ public static class Fct
 
         (int ctype, int lParam, int wParam) = @base.Raw.Value;
         string? name = null;
-        if (ctype == C["CATEG_LOCALVAR"])
+        if (ctype == Categories["CATEG_LOCALVAR"])
         {
             name = "CATEG_LOCALVARARRAY";
         }
-        else if (ctype == C["CATEG_GLOBALVAR"])
+        else if (ctype == Categories["CATEG_GLOBALVAR"])
         {
             name = "CATEG_GLOBALVARARRAY";
         }
@@ -643,7 +643,7 @@ public static class Fct
 
         // Mutates and returns the same Expr. Count 1 gives CATEG_LOCALVARARRAY and count 3 gives
         // CATEG_LOCALVARARRAY3, or the global counterparts.
-        @base.Raw = (C[name + (count == 1 ? "" : count.ToString(CultureInfo.InvariantCulture))], lParam, wParam);
+        @base.Raw = (Categories[name + (count == 1 ? "" : count.ToString(CultureInfo.InvariantCulture))], lParam, wParam);
         return @base;
     }
 
@@ -685,7 +685,7 @@ public static class Fct
         // are skipped.
         foreach (string k in new[] { "TYPE_KEY", "TYPE_MODEL", "TYPE_FUNCTIONREF", "TYPE_GAMEOBJECT", "TYPE_NETWORK" })
         {
-            if (T.TryGetValue(k, out int id))
+            if (Types.TryGetValue(k, out int id))
             {
                 set.Add(id);
             }
@@ -706,16 +706,16 @@ public static class Fct
             (int ctype, int lp, int wp)? raw = arg.Raw;
             // Only type-category constants whose wParam is a reference type qualify; anything else
             // keeps its type.
-            if (!raw.HasValue || raw.Value.Item1 != C["CATEG_TYPE"] || !ReferenceTypes.Contains(raw.Value.Item3))
+            if (!raw.HasValue || raw.Value.Item1 != Categories["CATEG_TYPE"] || !ReferenceTypes.Contains(raw.Value.Item3))
             {
                 continue;
             }
 
             // &OBJECT and OBJECT both retype to TYPE_GAMEOBJECT. Unmapped parameter kinds leave
             // the argument as it is.
-            if (ParamType.TryGetValue(entry.Params[i], out string? paramType) && T.ContainsKey(paramType))
+            if (ParamType.TryGetValue(entry.Params[i], out string? paramType) && Types.ContainsKey(paramType))
             {
-                int ty = T[paramType];
+                int ty = Types[paramType];
                 // lParam is kept; only the type id in wParam and the type word change. Example: a
                 // TYPE_KEY constant passed to an OBJECT parameter becomes TYPE_GAMEOBJECT with the
                 // type word object.

@@ -77,7 +77,7 @@ namespace TeldeLin.Compiler
                 string sp = Tok.Text;
                 I++;
                 Expr right = Relation();
-                int opcode = Tables.K[sp == "||" ? "KEYWORD_OR" : "KEYWORD_AND"];
+                int opcode = Tables.Keywords[sp == "||" ? "KEYWORD_OR" : "KEYWORD_AND"];
                 // `&&sp` is stored as `&&` with its own flag, and its spelling is kept. It takes
                 // the AND opcode but prints as written. `||` gets level 1 and both ANDs level 2.
                 // The loop folds left to right, so `a || b && c` becomes (a || b) && c, and each
@@ -98,7 +98,7 @@ namespace TeldeLin.Compiler
                 Expr right = Expression();
                 // A typed spelling fixes the opcode itself, while a plain operator has it chosen
                 // from its operand types.
-                left = new Binary(op, left, right, 5, spelled != null ? Tables.K[Fct.TypedSpelling[spelled]] : Opcode(op, left, right), false, spelled);
+                left = new Binary(op, left, right, 5, spelled != null ? Tables.Keywords[Fct.TypedSpelling[spelled]] : Opcode(op, left, right), false, spelled);
             }
             return left;
         }
@@ -113,7 +113,7 @@ namespace TeldeLin.Compiler
                 I++;
                 Expr right = Factor();
                 // All arithmetic operators share this loop and level 7, folding left to right.
-                left = new Binary(op, left, right, 7, spelled != null ? Tables.K[Fct.TypedSpelling[spelled]] : Opcode(op, left, right), false, spelled);
+                left = new Binary(op, left, right, 7, spelled != null ? Tables.Keywords[Fct.TypedSpelling[spelled]] : Opcode(op, left, right), false, spelled);
             }
             return left;
         }
@@ -125,7 +125,7 @@ namespace TeldeLin.Compiler
             {
                 I++;
                 // A typed `!` takes its opcode from the spelling, whatever the operand's type.
-                return new Unary("!", Factor(), 9, Tables.K[Fct.TypedSpelling[tok.Text]], tok.Text);
+                return new Unary("!", Factor(), 9, Tables.Keywords[Fct.TypedSpelling[tok.Text]], tok.Text);
             }
             if (tok.Text is "!" or "-" or "~" && tok.Kind == "punct")
             {
@@ -133,9 +133,9 @@ namespace TeldeLin.Compiler
                 Expr operand = Factor();
                 int kid = tok.Text switch
                 {
-                    "!" => TypeOf(operand) == "object" ? Tables.K["KEYWORD_NOTOBJ"] : Tables.K["KEYWORD_NOT"],
-                    "-" => TypeOf(operand) == "vector" ? Tables.K["KEYWORD_VECNEG"] : Tables.K["KEYWORD_NEG"],
-                    _   => Tables.K["KEYWORD_INVERT"],
+                    "!" => TypeOf(operand) == "object" ? Tables.Keywords["KEYWORD_NOTOBJ"] : Tables.Keywords["KEYWORD_NOT"],
+                    "-" => TypeOf(operand) == "vector" ? Tables.Keywords["KEYWORD_VECNEG"] : Tables.Keywords["KEYWORD_NEG"],
+                    _   => Tables.Keywords["KEYWORD_INVERT"],
                 };
                 return new Unary(tok.Text, operand, 9, kid);
             }
@@ -160,19 +160,19 @@ namespace TeldeLin.Compiler
             {
                 // A vector on the left wins, so vector * vector and vector * scalar both give
                 // VECMUL. Only scalar * vector gives VECMUL2.
-                if (l == "vector") return Tables.K["KEYWORD_VECMUL"];
-                if (r == "vector") return Tables.K["KEYWORD_VECMUL2"];
-                return Tables.K["KEYWORD_MUL"];
+                if (l == "vector") return Tables.Keywords["KEYWORD_VECMUL"];
+                if (r == "vector") return Tables.Keywords["KEYWORD_VECMUL2"];
+                return Tables.Keywords["KEYWORD_MUL"];
             }
             // Only a text left operand selects text concatenation; text on the right alone does
             // not.
-            if (op == "+" && l == "text") return Tables.K["KEYWORD_TEXTPLUS"];
+            if (op == "+" && l == "text") return Tables.Keywords["KEYWORD_TEXTPLUS"];
             // Vector is checked before object, so one vector and one object operand select the
             // vector entry. With neither, the "\0none" entry applies.
             foreach (var t in new[] { "vector", "object" })
                 if (table.ContainsKey(t) && (l == t || r == t))
-                    return Tables.K[table[t]];
-            return Tables.K[table["\0none"]];
+                    return Tables.Keywords[table[t]];
+            return Tables.Keywords[table["\0none"]];
         }
 
         // --- types, as far as they determine the output -----------------------
@@ -226,13 +226,13 @@ namespace TeldeLin.Compiler
                 // Literals above int.MaxValue wrap into the negative range. 0xFFFFFFFF
                 // (4294967295) becomes -1, and 0x80000000 becomes int.MinValue.
                 if (value > int.MaxValue) value -= 1L << 32;
-                return Postfix(new Const(tok.Text!, "int", 11, default, (Tables.C["CATEG_TYPE"], Fct.Low32(value), Tables.T["TYPE_INT"])));
+                return Postfix(new Const(tok.Text!, "int", 11, default, (Tables.Categories["CATEG_TYPE"], Fct.Low32(value), Tables.Types["TYPE_INT"])));
             }
             if (tok.Kind == "float")
             {
                 I++;
                 int bits = Fct.FloatBits((double)tok.Value!);
-                return Postfix(new Const(tok.Text!, "float", 11, default, (Tables.C["CATEG_TYPE"], bits, Tables.T["TYPE_FLOAT"])));
+                return Postfix(new Const(tok.Text!, "float", 11, default, (Tables.Categories["CATEG_TYPE"], bits, Tables.Types["TYPE_FLOAT"])));
             }
             if (tok.Kind == "str")
             {
@@ -263,7 +263,7 @@ namespace TeldeLin.Compiler
                     string name = "." + Tok.Text;
                     I++;
                     var field = Fct.FieldFor(name) ?? throw new FctParseError($"no such field {Fct.Repr(name)}", Tok.Line);
-                    node = new Field(node, name, 10, (Tables.C["CATEG_FIELD"], 0, field.Id));
+                    node = new Field(node, name, 10, (Tables.Categories["CATEG_FIELD"], 0, field.Id));
                 }
                 else if (At("["))
                 {
@@ -287,7 +287,7 @@ namespace TeldeLin.Compiler
             // A built-in named constant wins over any variable of the same name.
             if (Fct.Named.TryGetValue(tok.Text!, out var kind))
             {
-                return new Const(tok.Text!, Fct.Plain(kind), 11, default, (Tables.C["CATEG_TYPE"], 0, Tables.T[kind]));
+                return new Const(tok.Text!, Fct.Plain(kind), 11, default, (Tables.Categories["CATEG_TYPE"], 0, Tables.Types[kind]));
             }
             var slot = Scope.Lookup(tok.Text!);
             if (slot == null)
@@ -296,7 +296,7 @@ namespace TeldeLin.Compiler
                 if (slot == null)
                     throw new FctParseError("undeclared " + Fct.Repr(tok.Text!), tok.Line);
             }
-            int cat = slot.IsGlobal ? Tables.C["CATEG_GLOBALVAR"] : Tables.C["CATEG_LOCALVAR"];
+            int cat = slot.IsGlobal ? Tables.Categories["CATEG_GLOBALVAR"] : Tables.Categories["CATEG_LOCALVAR"];
             return new Var(tok.Text, 11, slot.Offset, slot.IsGlobal, (cat, slot.Offset, Fct.TypeId(slot.TypeName)));
         }
 
@@ -320,7 +320,7 @@ namespace TeldeLin.Compiler
                 // spelling prints it back as float(0x80000000).
                 long value = (uint)bits.Raw!.Value.Item2;
                 if (value >= 1L << 31) value -= 1L << 32;
-                return new Const($"float(0x{(uint)value:X8})", "float", 11, default, (Tables.C["CATEG_TYPE"], Fct.Low32(value), Tables.T["TYPE_FLOAT"]));
+                return new Const($"float(0x{(uint)value:X8})", "float", 11, default, (Tables.Categories["CATEG_TYPE"], Fct.Low32(value), Tables.Types["TYPE_FLOAT"]));
             }
 
             // These names skip the library, so they get no arity check and no function id.
@@ -394,7 +394,7 @@ namespace TeldeLin.Compiler
                     if (hit != null) I = compoundAt;
                 }
                 if (hit != null)
-                    target = (Tables.C["CATEG_GLOBALVAR"], hit.Value.Kid, hit.Value.TargetType);
+                    target = (Tables.Categories["CATEG_GLOBALVAR"], hit.Value.Kid, hit.Value.TargetType);
             }
             // The fallbacks run in order: the receiver's variables, then scope names, then offset
             // names. Each gives the global category, even for a slot found among locals.
@@ -402,13 +402,13 @@ namespace TeldeLin.Compiler
             {
                 var slot = Scope.Lookup(tok.Text!);
                 if (slot != null)
-                    target = (Tables.C["CATEG_GLOBALVAR"], slot.Offset, Fct.TypeId(slot.TypeName));
+                    target = (Tables.Categories["CATEG_GLOBALVAR"], slot.Offset, Fct.TypeId(slot.TypeName));
             }
             if (target == null)
             {
                 var slot = ByOffsetName(tok.Text!);
                 if (slot != null)
-                    target = (Tables.C["CATEG_GLOBALVAR"], slot.Offset, Fct.TypeId(slot.TypeName));
+                    target = (Tables.Categories["CATEG_GLOBALVAR"], slot.Offset, Fct.TypeId(slot.TypeName));
             }
             if (target == null)
                 throw new FctParseError("cannot place " + Fct.Repr(tok.Text!) + " in the receiver's variables", tok.Line);
@@ -426,7 +426,7 @@ namespace TeldeLin.Compiler
             // Backslashes are doubled before quotes are escaped, so the backslashes added for
             // quotes are not doubled again.
             string spelling = "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
-            return new Const(spelling, "string", 11, default, (Tables.C["CATEG_TYPE"], offset, Tables.T["TYPE_STRING"]));
+            return new Const(spelling, "string", 11, default, (Tables.Categories["CATEG_TYPE"], offset, Tables.Types["TYPE_STRING"]));
         }
 
         // A quoted string: a `0x` key, a member name resolved to its key, or
@@ -440,7 +440,7 @@ namespace TeldeLin.Compiler
                 // A string quoted for what it says, not for what the runtime reads it as.
                 return StringConst(text);
             int id = m.Success ? (int)Fct.ParseHex(m.Groups[1].Value) : KeyFor(text, tok.Line);
-            int kind = Tables.T["TYPE_KEY"];
+            int kind = Tables.Types["TYPE_KEY"];
             if (KeyTypeHook != null)
             {
                 int? natural = KeyTypeHook(id, text);
@@ -448,7 +448,7 @@ namespace TeldeLin.Compiler
                 if (natural != null && natural.Value != 0)
                     kind = natural.Value;
             }
-            return new Const(text, Fct.PlainKey(kind), 11, id, (Tables.C["CATEG_TYPE"], id, kind));
+            return new Const(text, Fct.PlainKey(kind), 11, id, (Tables.Categories["CATEG_TYPE"], id, kind));
         }
 
         // A name the body gave no key for is still taken as a member name only
@@ -596,7 +596,7 @@ namespace TeldeLin.Compiler
                     Take(";");
                     // `jumpfalse(cond, label);` becomes an if on the negated condition whose body
                     // is a goto, marked with the JUMPFALSESP opcode.
-                    return new() { new SIf(new Unary("!", cond, 9), new() { new SGoto(label) }, new(), Tables.K["KEYWORD_JUMPFALSESP"]) };
+                    return new() { new SIf(new Unary("!", cond, 9), new() { new SGoto(label) }, new(), Tables.Keywords["KEYWORD_JUMPFALSESP"]) };
                 }
                 if (name == "for") return new() { ForStatement() };
                 if (name == "switch")
@@ -708,7 +708,7 @@ namespace TeldeLin.Compiler
                 string op = Tok.Text!;
                 I++;
                 if (end == ";") Take(";");
-                return new SAssign(op, target, null) { Kid = Tables.K[op == "++" ? "KEYWORD_INCAFFECT" : "KEYWORD_DECAFFECT"] };
+                return new SAssign(op, target, null) { Kid = Tables.Keywords[op == "++" ? "KEYWORD_INCAFFECT" : "KEYWORD_DECAFFECT"] };
             }
             if (Fct.Assign.Contains(Tok.Text!) && Tok.Kind == "punct")
             {
@@ -796,17 +796,17 @@ namespace TeldeLin.Compiler
                 string? word = kind != null && Fct.AffectPrefix.TryGetValue(kind, out var w) ? w : null;
                 // A vector field given a non-vector value takes the plain assignment.
                 if (word == "VEC" && target is Field && TypeOf(value) is { } vt && vt != "vector")
-                    return Tables.K["KEYWORD_AFFECT"];
-                if (word != null && Tables.K.ContainsKey("KEYWORD_" + word + "AFFECT"))
-                    return Tables.K["KEYWORD_" + word + "AFFECT"];
-                return Tables.K["KEYWORD_AFFECT"];
+                    return Tables.Keywords["KEYWORD_AFFECT"];
+                if (word != null && Tables.Keywords.ContainsKey("KEYWORD_" + word + "AFFECT"))
+                    return Tables.Keywords["KEYWORD_" + word + "AFFECT"];
+                return Tables.Keywords["KEYWORD_AFFECT"];
             }
             string stem = Fct.AffectStem[op];
             // Compound assignments use the vector variant only for vector targets, and only where
             // one exists.
-            if (kind == "vector" && Tables.K.ContainsKey("KEYWORD_VEC" + stem))
-                return Tables.K["KEYWORD_VEC" + stem];
-            return Tables.K["KEYWORD_" + stem];
+            if (kind == "vector" && Tables.Keywords.ContainsKey("KEYWORD_VEC" + stem))
+                return Tables.Keywords["KEYWORD_VEC" + stem];
+            return Tables.Keywords["KEYWORD_" + stem];
         }
 
         // Only a plain `=` is checked: a vector and a scalar may not be

@@ -31,7 +31,7 @@ public static class Sources
             Hooks(model, refs, keys));
         var nodes = Comp.CompileFunction(fn);
         // A label after the last node points one past it, which is this closing node.
-        nodes.Add(new NodeTriple(Tables.C["CATEG_ENDTREE"], 0, 0));
+        nodes.Add(new NodeTriple(Tables.Categories["CATEG_ENDTREE"], 0, 0));
         var blob = Image(fn, nodes);
         File.WriteAllBytes(dest, blob);
         return (nodes.Count, blob);
@@ -46,9 +46,9 @@ public static class Sources
                 && ModelTable(used, keys).Variables.LastOrDefault(v => v.Name == name) is { } v
                     ? ((int)v.Offset, (int)v.TypeId)
                     : null,
-            KeyType = (key, _) => keys.All.Contains(key) ? Tables.T["TYPE_FUNCTIONREF"]
-                : refs.ContainsKey(key) ? Tables.T["TYPE_GAMEOBJECT"]
-                : key == model || refs.ContainsValue(key) ? Tables.T["TYPE_MODEL"]
+            KeyType = (key, _) => keys.All.Contains(key) ? Tables.Types["TYPE_FUNCTIONREF"]
+                : refs.ContainsKey(key) ? Tables.Types["TYPE_GAMEOBJECT"]
+                : key == model || refs.ContainsValue(key) ? Tables.Types["TYPE_MODEL"]
                 : null,
         };
         if (model == null)
@@ -65,7 +65,7 @@ public static class Sources
             : null;
         hooks.TypeAt = (offset, global) => At(offset, global)?.TypeName!;
         hooks.DefaultObject = (offset, global) =>
-            At(offset, global) is { Init: long key } v && v.TypeId == Tables.T["TYPE_GAMEOBJECT"] ? (int)key : null;
+            At(offset, global) is { Init: long key } v && v.TypeId == Tables.Types["TYPE_GAMEOBJECT"] ? (int)key : null;
         return hooks;
     }
 

@@ -32,22 +32,22 @@ public sealed class Node
         CType = ctype;
     }
 
-    public bool IsEndtree => CType == Tables.C["CATEG_ENDTREE"];
+    public bool IsEndtree => CType == Tables.Categories["CATEG_ENDTREE"];
     /// <summary>
-    /// Tables.K is consulted only when the node is a keyword, because &amp;&amp; short-circuits.
+    /// Tables.Keywords is consulted only when the node is a keyword, because &amp;&amp; short-circuits.
     /// </summary>
-    public bool IsKeyword(string kwName) => CType == Tables.C["CATEG_KEYWORD"] && WParam == Tables.K[kwName];
+    public bool IsKeyword(string kwName) => CType == Tables.Categories["CATEG_KEYWORD"] && WParam == Tables.Keywords[kwName];
 
     /// <summary>
-    /// Reverse of Tables.C, used only for display. If two names share a value, the last one
+    /// Reverse of Tables.Categories, used only for display. If two names share a value, the last one
     /// enumerated wins.
     /// </summary>
     static readonly Dictionary<int, string> CategNames = BuildCategNames();
 
     static Dictionary<int, string> BuildCategNames()
     {
-        var d = new Dictionary<int, string>(Tables.C.Count);
-        foreach (var kv in Tables.C) d[kv.Value] = kv.Key;
+        var d = new Dictionary<int, string>(Tables.Categories.Count);
+        foreach (var kv in Tables.Categories) d[kv.Value] = kv.Key;
         return d;
     }
 

@@ -985,7 +985,7 @@ new(0x2f4c, "SND_ExtPlay","TYPE_INT", new[] { "ARG", "ARG", "ARG", "ARG" }),
     };
 
     // -------------------------------------------------------- consts/keyword tables
-    public static readonly Dictionary<string, int> C = new()
+    public static readonly Dictionary<string, int> Categories = new()
     {
         ["CATEG_TYPE"] = 1,
         ["CATEG_KEYWORD"] = 2,
@@ -1012,7 +1012,7 @@ new(0x2f4c, "SND_ExtPlay","TYPE_INT", new[] { "ARG", "ARG", "ARG", "ARG" }),
     };
 
     // -------------------------------------------------------- keywords/types by id
-    public static readonly Dictionary<string, int> K = new()
+    public static readonly Dictionary<string, int> Keywords = new()
     {
         ["KEYWORD_IF"] = 2048,
         ["KEYWORD_ELSE"] = 2049,
@@ -1110,15 +1110,15 @@ new(0x2f4c, "SND_ExtPlay","TYPE_INT", new[] { "ARG", "ARG", "ARG", "ARG" }),
 
     /// <summary>
     /// This table gives type ids by constant name; it holds the same 28 ids as TypeSrcToId and
-    /// TypeSrcById, under T's key names. Return types in Functions and field types in Fields are
+    /// TypeSrcById, under Types' key names. Return types in Functions and field types in Fields are
     /// written in this TYPE_ form; for example "TYPE_FLOAT" for .x stands for 34 here. Ids run from
-    /// 32 to 51 and from 124 to 134. That is above every category id in C (highest 31) and below
+    /// 32 to 51 and from 124 to 134. That is above every category id in Categories (highest 31) and below
     /// the first keyword id 2048, so a type id cannot be taken for a category or keyword id. The
     /// ids are not dense: 35, 36, 47 and 52 to 123 are unused. The key names do not always match
     /// the source spellings: TYPE_FUNCTIONREF is "function" and TYPE_GAMEOBJECT is "object" in
     /// TypeSrcToId.
     /// </summary>
-    public static readonly Dictionary<string, int> T = new()
+    public static readonly Dictionary<string, int> Types = new()
     {
         ["TYPE_BOOL"] = 32,
         ["TYPE_INT"] = 33,
@@ -1185,14 +1185,14 @@ new(0x2f4c, "SND_ExtPlay","TYPE_INT", new[] { "ARG", "ARG", "ARG", "ARG" }),
     };
 
     /// <summary>
-    /// These are the source spellings of the type ids in T. Every value equals T's value for the
-    /// matching type, but two spellings differ from T's key names: "function" is TYPE_FUNCTIONREF
+    /// These are the source spellings of the type ids in Types. Every value equals Types' value for the
+    /// matching type, but two spellings differ from Types' key names: "function" is TYPE_FUNCTIONREF
     /// (39) and "object" is TYPE_GAMEOBJECT (40). Keys are lower case, and the dictionary uses the
     /// default case-sensitive string comparer, so "Int" or "INT" is not found. The mapping holds
     /// exactly one spelling per id, which is what lets TypeSrcById be its exact reverse. A second
     /// spelling for an existing id would leave the reverse able to hold only one of the two, so a
     /// type read in through the new spelling would come back out in the old one. Any change to a
-    /// type id has to be made in T, here and in TypeSrcById together. The three now hold the same
+    /// type id has to be made in Types, here and in TypeSrcById together. The three now hold the same
     /// 28 ids, from 32 to 134, with 35, 36, 47 and 52 to 123 unused.
     /// </summary>
     public static readonly Dictionary<string, int> TypeSrcToId = new()
@@ -1217,7 +1217,7 @@ new(0x2f4c, "SND_ExtPlay","TYPE_INT", new[] { "ARG", "ARG", "ARG", "ARG" }),
     };
 
     // -------------------------------------------------------- operator and keyword lookups
-    // Keyed by the keyword ids of K above.
+    // Keyed by the keyword ids of Keywords above.
 
     /// <summary>
     /// Message-system struct field layout, keyed by the byte offset within the 52-byte struct.
@@ -1285,7 +1285,7 @@ new(0x2f4c, "SND_ExtPlay","TYPE_INT", new[] { "ARG", "ARG", "ARG", "ARG" }),
 
     /// <summary>
     /// The increment and decrement ids 2203 and 2204 are KEYWORD_INCAFFECT and KEYWORD_DECAFFECT in
-    /// K. They are kept here rather than in AssignOps, even though K numbers them among the affect
+    /// Keywords. They are kept here rather than in AssignOps, even though Keywords numbers them among the affect
     /// keywords 2200 to 2206. AssignOps goes straight from 2202 to 2205, so looking up "++" or "--"
     /// there finds nothing. Each symbol belongs to exactly one id, so IncDecOpsOrdered has no tie
     /// to break; it holds the same two pairs and changes together with this dictionary. The
@@ -1337,7 +1337,7 @@ new(0x2f4c, "SND_ExtPlay","TYPE_INT", new[] { "ARG", "ARG", "ARG", "ARG" }),
     /// <summary>
     /// These are three statement keywords, each spelled exactly as in KeywordSrcToId: 2100
     /// "return", 2106 "stop" and 2107 "returntrack". Other keywords from the same 2100 to 2112
-    /// block of K, such as 2101 "break" and 2108 "continue", are not in this table. A membership
+    /// block of Keywords, such as 2101 "break" and 2108 "continue", are not in this table. A membership
     /// test here is therefore true only for these three ids. No spelling is shared, so
     /// PlainKeywordsOrdered only fixes the listing order; it holds the same three pairs and changes
     /// together with this dictionary. "return" is a prefix of "returntrack", so comparing only a

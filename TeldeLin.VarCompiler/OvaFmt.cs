@@ -288,8 +288,8 @@ public static class OvaFmt {
     static string TypeNameOf(long typeId) => TypeNameById.TryGetValue(typeId, out var name) ? name : "";
 
     static Dictionary<long, string> BuildTypeNameById() {
-        var byId = new Dictionary<long, string>(Tables.T.Count);
-        foreach (KeyValuePair<string, int> kv in Tables.T)
+        var byId = new Dictionary<long, string>(Tables.Types.Count);
+        foreach (KeyValuePair<string, int> kv in Tables.Types)
             byId[kv.Value] = kv.Key;
         return byId;
     }

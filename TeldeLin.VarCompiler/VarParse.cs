@@ -103,8 +103,8 @@ namespace TeldeLin.VarCompiler
 
         private static Dictionary<long, string> BuildTypeNameById()
         {
-            Dictionary<long, string> m = new Dictionary<long, string>(Tables.T.Count);
-            foreach (KeyValuePair<string, int> kv in Tables.T)
+            Dictionary<long, string> m = new Dictionary<long, string>(Tables.Types.Count);
+            foreach (KeyValuePair<string, int> kv in Tables.Types)
             {
                 // If two names share an id, the one enumerated last wins.
                 m[kv.Value] = kv.Key;

@@ -46,7 +46,7 @@ public sealed class Cli : IDisposable
     }
 
     public static string Keyword(Node n) =>
-        n.CType == Tables.C["CATEG_KEYWORD"] ? Tables.K.First(k => k.Value == n.WParam).Key : n.CategName;
+        n.CType == Tables.Categories["CATEG_KEYWORD"] ? Tables.Keywords.First(k => k.Value == n.WParam).Key : n.CategName;
 
     public void Dispose() => Directory.Delete(Dir, true);
 }

@@ -87,12 +87,12 @@ public class FuncTests
         var n = Binfmt.ParseFunction(File.ReadAllBytes(cli.Path("walk.ofc"))).Nodes;
         string Op(Node x) => $"{Cli.Keyword(x)} {x.LParam} {x.WParam}";
 
-        int global = Tables.C["CATEG_GLOBALVAR"], obj = Tables.T["TYPE_GAMEOBJECT"], integer = Tables.T["TYPE_INT"];
+        int global = Tables.Categories["CATEG_GLOBALVAR"], obj = Tables.Types["TYPE_GAMEOBJECT"], integer = Tables.Types["TYPE_INT"];
         Assert.Equal($"CATEG_GLOBALVAR 0 {integer}", Op(n[1]));
         // hero is the model's object at 4; life is at 4 in the model the object uses.
         Assert.Equal([$"CATEG_GLOBALVAR 4 {obj}", "KEYWORD_ULTRA 0 2054", $"CATEG_GLOBALVAR 4 {integer}"], n.Skip(4).Take(3).Select(Op));
         Assert.Equal([$"CATEG_TYPE {0x2A000001} {obj}", "KEYWORD_ULTRA 0 2054", $"CATEG_GLOBALVAR 0 {integer}"], n.Skip(9).Take(3).Select(Op));
-        Assert.Equal($"CATEG_TYPE {0x30000002} {Tables.T["TYPE_FUNCTIONREF"]}", Op(n[14]));
+        Assert.Equal($"CATEG_TYPE {0x30000002} {Tables.Types["TYPE_FUNCTIONREF"]}", Op(n[14]));
         Assert.Equal(global, n[6].CType);
     }
 
