@@ -80,7 +80,7 @@ public sealed class Emitter
 /// </summary>
 public sealed class Compiler
 {
-    private int _n;
+    private int _labelCount;
     public readonly Emitter Out = new();
     private readonly List<(string Cont, string Brk)> _loops = [];
     private readonly List<string> _switchExits = [];
@@ -114,9 +114,9 @@ public sealed class Compiler
     /// The counter is incremented before use, so the first label is stem1. Names are unique within
     /// one Compiler, so nested constructs never share a label.
     /// </summary>
-    private string Label(string stem) => $"{stem}{++_n}";
+    private string Label(string stem) => $"{stem}{++_labelCount}";
 
-    private static (int C, int I, int K) Raw(Expr e)
+    private static (int CType, int LParam, int WParam) Raw(Expr e)
     {
         if (e.Raw == null)
             throw new CompileError($"{e.GetType().Name} has no operand recorded");
@@ -311,12 +311,12 @@ public sealed class Compiler
             slot = (local.Offset, local.TypeId);
         if (slot == null)
             throw new CompileError($"no slot recorded for array {s.Name}");
-        int tyVoid = Tables.Types["TYPE_INT"];
+        int tyInt = Tables.Types["TYPE_INT"];
         // For example, dims [3, 4] at slot (8, t) emit TYPE 3, TYPE 4, TYPE 2, and then
         // INITLOCALVARARRAY 8, t.
         foreach (var dim in s.Dims)
-            Out.Emit(Tables.Categories["CATEG_TYPE"], dim, tyVoid);
-        Out.Emit(Tables.Categories["CATEG_TYPE"], s.Dims.Count, tyVoid);
+            Out.Emit(Tables.Categories["CATEG_TYPE"], dim, tyInt);
+        Out.Emit(Tables.Categories["CATEG_TYPE"], s.Dims.Count, tyInt);
         Out.Emit(Tables.Categories["CATEG_INITLOCALVARARRAY"], slot.Value.Item1, slot.Value.Item2);
     }
 

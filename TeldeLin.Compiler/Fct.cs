@@ -39,12 +39,12 @@ public static class Fct
                 int s = i + k.Length;
                 char t = s < src.Length ? src[s] : '\0';
                 // At the end of the text nothing follows, so no spelling matches there.
-                bool ab = s < src.Length;
+                bool hasNext = s < src.Length;
                 if (k == "o!" || k == "i!")
                 {
                     // o! and i! are prefix operators. The operand may open with a letter, digit,
                     // underscore, parenthesis, @, quote, minus or another !, as in o!obj or i!-1.
-                    if (ab && (char.IsLetterOrDigit(t) || "_(@\"-!".IndexOf(t) >= 0))
+                    if (hasNext && (char.IsLetterOrDigit(t) || "_(@\"-!".IndexOf(t) >= 0))
                     {
                         return k;
                     }
@@ -53,7 +53,7 @@ public static class Fct
                 }
 
                 // A spelled operator is followed by a space; anything else reads as a name continuing (intx).
-                if (ab && (t == ' ' || t == '\t'))
+                if (hasNext && (t == ' ' || t == '\t'))
                 {
                     return k;
                 }
@@ -418,7 +418,7 @@ public static class Fct
 
         // The message width is fixed here, ahead of the Sizes table.
         if (key == "TYPE_MESSAGE") {
-            return 52;
+            return MessageSize;
         }
 
         if (key != null && Sizes.TryGetValue(key, out int s))
@@ -436,7 +436,7 @@ public static class Fct
         ["TYPE_TEXT"] = 8,
     };
 
-    // -- operator tables (the generalized postfix spine) ----------
+    // -- operator tables ----------
 
     /// <summary>The arithmetic and bitwise binary operators.</summary>
     public static readonly HashSet<string> Arith = new () { "+", "-", "*", "/", "|", "&", "^", "<<", ">>" };
@@ -731,11 +731,11 @@ public static class Fct
         hooks ??= new ParseHooks();
 
         // Locals are read back from this same scope once parsing ends.
-        Scope globals = new (hooks.GlobalsByName);
+        Scope scope = new (hooks.GlobalsByName);
 
-        // The lexer fills cm with comments by line, and the parser receives the same dictionary.
-        Dictionary<int, List<string>> cm = new ();
-        Parser p = new (Lex(src, cm), globals, cm);
+        // The lexer fills comments by line, and the parser receives the same dictionary.
+        Dictionary<int, List<string>> comments = new ();
+        Parser p = new (Lex(src, comments), scope, comments);
         p.ResolveName = hooks.ResolveName;
         p.NameCandidates = hooks.NameCandidates;
         p.UltraVarHook = hooks.UltraVar;
@@ -766,11 +766,11 @@ public static class Fct
 
         List<object> localList = new ();
 
-        foreach (Slot s in globals.Locals.ValueList()) {
+        foreach (Slot s in scope.Locals.ValueList()) {
             localList.Add(s);
         }
 
-        return new Function(name, body, localList, globals.HighWater, decls: decls)
+        return new Function(name, body, localList, scope.HighWater, decls: decls)
         {
             Strings = p.Strings.ToArray(),
         };

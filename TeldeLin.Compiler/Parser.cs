@@ -10,13 +10,13 @@ namespace TeldeLin.Compiler
     /// <summary>Recursive descent over the token list, building the IR.</summary>
     public sealed class Parser
     {
-        public List<Token> T;
-        public int I;
+        public List<Token> Tokens;
+        public int Pos;
         public Scope Scope;
         public Dictionary<int, List<(string Name, int Key)>> KeyNotes;
         public Func<string, int?>? ResolveName;
         public Func<string, ICollection<int>>? NameCandidates;
-        public Func<int, string, (int Kid, int TargetType)?>? UltraVarHook;
+        public Func<int, string, (int Offset, int TargetType)?>? UltraVarHook;
         public Func<int, string, int?>? KeyTypeHook;
         public Func<int, bool, string>? TypeAtHook;
         public Func<int, bool, int?>? DefaultObjectHook;
@@ -28,8 +28,8 @@ namespace TeldeLin.Compiler
 
         public Parser(List<Token> tokens, Scope scope, Dictionary<int, List<string>>? comments = null)
         {
-            T = tokens;
-            I = 0;
+            Tokens = tokens;
+            Pos = 0;
             Scope = scope;
             KeyNotes = Fct.KeyNotes(comments ?? new());
             // Keys from every line are merged per name, and one key noted twice counts once.
@@ -42,7 +42,7 @@ namespace TeldeLin.Compiler
                 }
         }
 
-        public Token Tok => T[I];
+        public Token Tok => Tokens[Pos];
 
         /// <summary>
         /// Only punctuation or identifier tokens match, so a string literal with the same text
@@ -54,12 +54,12 @@ namespace TeldeLin.Compiler
         {
             if (!At(text))
                 throw new FctParseError($"expected {Fct.Repr(text)}, found {Fct.Repr(Tok.Text)}", Tok.Line);
-            return T[I++];
+            return Tokens[Pos++];
         }
 
         public bool Accept(string text)
         {
-            if (At(text)) { I++; return true; }
+            if (At(text)) { Pos++; return true; }
             return false;
         }
 
@@ -75,7 +75,7 @@ namespace TeldeLin.Compiler
             while (Fct.Bool.Contains(Tok.Text) && Tok.Kind == "punct")
             {
                 string sp = Tok.Text;
-                I++;
+                Pos++;
                 Expr right = Relation();
                 int opcode = Tables.Keywords[sp == "||" ? "KEYWORD_OR" : "KEYWORD_AND"];
                 // `&&sp` is stored as `&&` with its own flag, and its spelling is kept. It takes
@@ -94,7 +94,7 @@ namespace TeldeLin.Compiler
             {
                 string? spelled = Fct.RelTyped.ContainsKey(Tok.Text) ? Tok.Text : null;
                 string op = Fct.RelTyped.TryGetValue(Tok.Text, out var plain) ? plain : Tok.Text;
-                I++;
+                Pos++;
                 Expr right = Expression();
                 // A typed spelling fixes the opcode itself, while a plain operator has it chosen
                 // from its operand types.
@@ -110,7 +110,7 @@ namespace TeldeLin.Compiler
             {
                 string? spelled = Fct.ArithTyped.ContainsKey(Tok.Text) ? Tok.Text : null;
                 string op = Fct.ArithTyped.TryGetValue(Tok.Text, out var plain) ? plain : Tok.Text;
-                I++;
+                Pos++;
                 Expr right = Factor();
                 // All arithmetic operators share this loop and level 7, folding left to right.
                 left = new Binary(op, left, right, 7, spelled != null ? Tables.Keywords[Fct.TypedSpelling[spelled]] : Opcode(op, left, right), false, spelled);
@@ -123,13 +123,13 @@ namespace TeldeLin.Compiler
             var tok = Tok;
             if (tok.Text is "o!" or "i!" && tok.Kind == "punct")
             {
-                I++;
+                Pos++;
                 // A typed `!` takes its opcode from the spelling, whatever the operand's type.
                 return new Unary("!", Factor(), 9, Tables.Keywords[Fct.TypedSpelling[tok.Text]], tok.Text);
             }
             if (tok.Text is "!" or "-" or "~" && tok.Kind == "punct")
             {
-                I++;
+                Pos++;
                 Expr operand = Factor();
                 int kid = tok.Text switch
                 {
@@ -221,7 +221,7 @@ namespace TeldeLin.Compiler
             var tok = Tok;
             if (tok.Kind == "int")
             {
-                I++;
+                Pos++;
                 long value = (long)tok.Value!;
                 // Literals above int.MaxValue wrap into the negative range. 0xFFFFFFFF
                 // (4294967295) becomes -1, and 0x80000000 becomes int.MinValue.
@@ -230,20 +230,20 @@ namespace TeldeLin.Compiler
             }
             if (tok.Kind == "float")
             {
-                I++;
+                Pos++;
                 int bits = Fct.FloatBits((double)tok.Value!);
                 return Postfix(new Const(tok.Text!, "float", 11, default, (Tables.Categories["CATEG_TYPE"], bits, Tables.Types["TYPE_FLOAT"])));
             }
             if (tok.Kind == "str")
             {
-                I++;
+                Pos++;
                 return Postfix(Reference(tok));
             }
             if (Accept("@"))
                 return Postfix(Ultra());
             if (tok.Kind == "ident")
             {
-                I++;
+                Pos++;
                 if (At("("))
                     return Postfix(CallOf(tok.Text!, null));
                 return Postfix(NameOf(tok));
@@ -257,11 +257,11 @@ namespace TeldeLin.Compiler
             while (true)
             {
                 // A dot is a field access only when an identifier follows it.
-                if (At(".") && T[I + 1].Kind == "ident")
+                if (At(".") && Tokens[Pos + 1].Kind == "ident")
                 {
-                    I++;
+                    Pos++;
                     string name = "." + Tok.Text;
-                    I++;
+                    Pos++;
                     var field = Fct.FieldFor(name) ?? throw new FctParseError($"no such field {Fct.Repr(name)}", Tok.Line);
                     node = new Field(node, name, 10, (Tables.Categories["CATEG_FIELD"], 0, field.Id));
                 }
@@ -349,24 +349,24 @@ namespace TeldeLin.Compiler
             var recv = Primary();
             var tok = Tok;
             if (tok.Kind != "ident") throw new FctParseError("expected a call or variable after @", tok.Line);
-            I++;
+            Pos++;
             if (At("("))
                 return CallOf(tok.Text!, recv);
 
             string name = tok.Text!;
-            int save = I;
+            int save = Pos;
             string? compound = null;   // `@a[0].x`, read as one member name.
             int compoundAt = save;
             while (true)
             {
-                if (T[save].Text == "[" && T[save + 1].Kind == "int" && T[save + 2].Text == "]")
+                if (Tokens[save].Text == "[" && Tokens[save + 1].Kind == "int" && Tokens[save + 2].Text == "]")
                 {
-                    name += "[" + T[save + 1].Text + "]";
+                    name += "[" + Tokens[save + 1].Text + "]";
                     save += 3;
                 }
-                else if (T[save].Text == "." && T[save + 1].Kind == "ident")
+                else if (Tokens[save].Text == "." && Tokens[save + 1].Kind == "ident")
                 {
-                    name += "." + T[save + 1].Text;
+                    name += "." + Tokens[save + 1].Text;
                     save += 2;
                 }
                 else break;
@@ -391,10 +391,10 @@ namespace TeldeLin.Compiler
                     // The accessors are taken only when the compound name is what matched.
                     // Otherwise they stay for the Postfix around this call to read as fields and
                     // indices.
-                    if (hit != null) I = compoundAt;
+                    if (hit != null) Pos = compoundAt;
                 }
                 if (hit != null)
-                    target = (Tables.Categories["CATEG_GLOBALVAR"], hit.Value.Kid, hit.Value.TargetType);
+                    target = (Tables.Categories["CATEG_GLOBALVAR"], hit.Value.Offset, hit.Value.TargetType);
             }
             // The fallbacks run in order: the receiver's variables, then scope names, then offset
             // names. Each gives the global category, even for a slot found among locals.
@@ -578,20 +578,20 @@ namespace TeldeLin.Compiler
                 if (name == "if") return new() { IfStatement() };
                 if (Fct.LoopWords.TryGetValue(name, out string? group))
                 {
-                    I++;
+                    Pos++;
                     Take("(");
                     var cond = BoolExpression();
                     Take(")");
                     return new() { new SWhile(cond, Block(), group) };
                 }
-                if (name == "jumpfalse" && T[I + 1].Text == "(")
+                if (name == "jumpfalse" && Tokens[Pos + 1].Text == "(")
                 {
-                    I++;
+                    Pos++;
                     Take("(");
                     var cond = BoolExpression();
                     Take(",");
                     string label = Tok.Text!;
-                    I++;
+                    Pos++;
                     Take(")");
                     Take(";");
                     // `jumpfalse(cond, label);` becomes an if on the negated condition whose body
@@ -601,7 +601,7 @@ namespace TeldeLin.Compiler
                 if (name == "for") return new() { ForStatement() };
                 if (name == "switch")
                 {
-                    I++;
+                    Pos++;
                     Take("(");
                     var cond = BoolExpression();
                     Take(")");
@@ -611,30 +611,30 @@ namespace TeldeLin.Compiler
                 // the line is parsed as an expression.
                 if (name == "case" && CaseLabelAhead())
                 {
-                    I++;
+                    Pos++;
                     var val = BoolExpression();
                     Take(":");
                     return new() { new SCase(val) };
                 }
-                if (name == "default" && T[I + 1].Text == ":") { I++; Take(":"); return new() { new SCase(null) }; }
+                if (name == "default" && Tokens[Pos + 1].Text == ":") { Pos++; Take(":"); return new() { new SCase(null) }; }
                 if (name == "goto")
                 {
-                    I++;
+                    Pos++;
                     string lbl = Tok.Text!;
-                    I++;
+                    Pos++;
                     Take(";");
                     return new() { new SGoto(lbl) };
                 }
                 // This is checked after `case` and `default`, so `default:` is never taken as a
                 // label.
-                if (T[I + 1].Text == ":" && T[I + 1].Kind == "punct")
+                if (Tokens[Pos + 1].Text == ":" && Tokens[Pos + 1].Kind == "punct")
                 {
-                    I += 2;
+                    Pos += 2;
                     return new() { new SLabel(name) };
                 }
-                if (T[I + 1].Text == ";" && Fct.PlainWords.Contains(name))
+                if (Tokens[Pos + 1].Text == ";" && Fct.PlainWords.Contains(name))
                 {
-                    I += 2;
+                    Pos += 2;
                     return new() { new SKeyword(name) };
                 }
             }
@@ -648,9 +648,9 @@ namespace TeldeLin.Compiler
         public bool CaseLabelAhead()
         {
             int depth = 0;
-            for (int j = I + 1; j < T.Count; j++)
+            for (int j = Pos + 1; j < Tokens.Count; j++)
             {
-                var tok = T[j];
+                var tok = Tokens[j];
                 if (tok.Kind != "punct") continue;
                 string s = tok.Text!;
                 if (s == "(" || s == "[") depth++;
@@ -677,7 +677,7 @@ namespace TeldeLin.Compiler
             // The else branch must be a braced block.
             if (At("else"))
             {
-                I++;
+                Pos++;
                 elseBody = Block();
             }
             return new SIf(cond, then, elseBody);
@@ -706,14 +706,14 @@ namespace TeldeLin.Compiler
             if (Tok.Text is "++" or "--" && Tok.Kind == "punct")
             {
                 string op = Tok.Text!;
-                I++;
+                Pos++;
                 if (end == ";") Take(";");
                 return new SAssign(op, target, null) { Kid = Tables.Keywords[op == "++" ? "KEYWORD_INCAFFECT" : "KEYWORD_DECAFFECT"] };
             }
             if (Fct.Assign.Contains(Tok.Text!) && Tok.Kind == "punct")
             {
                 string op = Tok.Text!;
-                I++;
+                Pos++;
                 var value = BoolExpression();
                 if (end == ";") Take(";");
                 return new SAssign(op, target, value) { Kid = AssignOpcode(op, target, value) };
@@ -728,17 +728,17 @@ namespace TeldeLin.Compiler
             while (Fct.Modifiers.Contains(Tok.Text!))
             {
                 storage.Add(Tok.Text!);
-                I++;
+                Pos++;
             }
             string typeName = Tok.Text!;
             if (!Fct.TypeWords.Contains(typeName) && !Fct.UnnamedTypeRe.IsMatch(typeName))
                 throw new FctParseError("not a type: " + Fct.Repr(typeName), Tok.Line);
-            I++;
+            Pos++;
             var decls = new List<Stmt>();
             do
             {
                 string name = Tok.Text!;
-                I++;
+                Pos++;
                 var dims = new List<int>();
                 while (Accept("["))
                 {
@@ -746,18 +746,18 @@ namespace TeldeLin.Compiler
                     if (Tok.Value is not long dim)
                         throw new FctParseError("array dimension is not an integer: " + Fct.Repr(Tok.Text!), Tok.Line);
                     dims.Add((int)dim);
-                    I++;
+                    Pos++;
                     Take("]");
                 }
                 string? init = null;
                 // The initialiser is kept as source text and is not parsed into the tree.
                 if (Accept("="))
                     init = DeclarationInit();
-                int? vectorOffset = null;
+                int? pinnedOffset = null;
                 var pin = Fct.LocalAtRe.Match(name);
                 // A name matching LocalAtRe pins the slot to the hex offset it spells.
-                if (pin.Success) vectorOffset = (int)Fct.ParseHex(pin.Groups[1].Value);
-                var slot = Scope.DeclareLocal(typeName, name, dims, vectorOffset);
+                if (pin.Success) pinnedOffset = (int)Fct.ParseHex(pin.Groups[1].Value);
+                var slot = Scope.DeclareLocal(typeName, name, dims, pinnedOffset);
                 decls.Add(new Decl(typeName, name, dims, init, new(storage), "", (slot.Offset, Fct.TypeId(typeName))));
             } while (Accept(","));
             Take(";");
@@ -766,7 +766,7 @@ namespace TeldeLin.Compiler
 
         public string DeclarationInit()
         {
-            int depth = 0, start = I;
+            int depth = 0, start = Pos;
             while (true)
             {
                 var tok = Tok;
@@ -777,11 +777,11 @@ namespace TeldeLin.Compiler
                 if (tok.Text is "(" or "{") depth++;
                 else if (tok.Text is ")" or "}") depth--;
                 else if (depth == 0 && (tok.Text == ";" || tok.Text == ",")) break;
-                I++;
+                Pos++;
             }
-            var sb = new List<string>();
-            for (int j = start; j < I; j++) sb.Add(T[j].Text!);
-            return string.Join(" ", sb);
+            var parts = new List<string>();
+            for (int j = start; j < Pos; j++) parts.Add(Tokens[j].Text!);
+            return string.Join(" ", parts);
         }
 
         public int AssignOpcode(string op, Expr target, Expr value)
@@ -811,19 +811,19 @@ namespace TeldeLin.Compiler
 
         // Only a plain `=` is checked: a vector and a scalar may not be
         // assigned to each other, except into a vector field.
-        public void CheckAssignWidth(string op, Expr target, Expr value, string? t)
+        public void CheckAssignWidth(string op, Expr target, Expr value, string? targetType)
         {
             if (op != "=") return;
             // A value with a typed spelling is not checked.
             if (!string.IsNullOrEmpty(value.Spelling)) return;  // stated, so stated to the bit
-            var k = TypeOf(value);
+            var valueType = TypeOf(value);
             // Only vector and scalar mismatches raise an error; int against float passes.
-            if (t == null || k == null || t == k) return;
-            if (t == "vector" || k == "vector")
+            if (targetType == null || valueType == null || targetType == valueType) return;
+            if (targetType == "vector" || valueType == "vector")
             {
-                if (t == "vector" && k == "vector") return;
-                if (t == "vector" && target is Field) return;
-                string vector = k == "vector" ? k : t, scalar = k == "vector" ? t : k;
+                if (targetType == "vector" && valueType == "vector") return;
+                if (targetType == "vector" && target is Field) return;
+                string vector = valueType == "vector" ? valueType : targetType, scalar = valueType == "vector" ? targetType : valueType;
                 // The error line is that of the token after the value.
                 throw new FctParseError(
                     $"{vector} assigned to {scalar} in `{op}`; a vector is three " +
