@@ -82,7 +82,7 @@ namespace TeldeLin.Compiler
                 // the AND opcode but prints as written. `||` gets level 1 and both ANDs level 2.
                 // The loop folds left to right, so `a || b && c` becomes (a || b) && c, and each
                 // node holds its own level.
-                left = new Binary(sp == "&&sp" ? "&&" : sp, left, right, sp == "||" ? 1 : 2, opcode, sp == "&&sp", sp == "&&sp" ? "&&sp" : null);
+                left = new Binary(sp == "&&sp" ? "&&" : sp, left, right, sp == "||" ? Ir.P_OR : Ir.P_AND, opcode, sp == "&&sp", sp == "&&sp" ? "&&sp" : null);
             }
             return left;
         }
@@ -98,7 +98,7 @@ namespace TeldeLin.Compiler
                 Expr right = Expression();
                 // A typed spelling fixes the opcode itself, while a plain operator has it chosen
                 // from its operand types.
-                left = new Binary(op, left, right, 5, spelled != null ? Tables.Keywords[Fct.TypedSpelling[spelled]] : Opcode(op, left, right), false, spelled);
+                left = new Binary(op, left, right, Ir.P_CMP, spelled != null ? Tables.Keywords[Fct.TypedSpelling[spelled]] : Opcode(op, left, right), false, spelled);
             }
             return left;
         }
@@ -113,7 +113,7 @@ namespace TeldeLin.Compiler
                 Pos++;
                 Expr right = Factor();
                 // All arithmetic operators share this loop and level 7, folding left to right.
-                left = new Binary(op, left, right, 7, spelled != null ? Tables.Keywords[Fct.TypedSpelling[spelled]] : Opcode(op, left, right), false, spelled);
+                left = new Binary(op, left, right, Ir.P_ADD, spelled != null ? Tables.Keywords[Fct.TypedSpelling[spelled]] : Opcode(op, left, right), false, spelled);
             }
             return left;
         }
@@ -125,7 +125,7 @@ namespace TeldeLin.Compiler
             {
                 Pos++;
                 // A typed `!` takes its opcode from the spelling, whatever the operand's type.
-                return new Unary("!", Factor(), 9, Tables.Keywords[Fct.TypedSpelling[tok.Text]], tok.Text);
+                return new Unary("!", Factor(), Ir.P_UNARY, Tables.Keywords[Fct.TypedSpelling[tok.Text]], tok.Text);
             }
             if (tok.Text is "!" or "-" or "~" && tok.Kind == "punct")
             {
@@ -137,7 +137,7 @@ namespace TeldeLin.Compiler
                     "-" => TypeOf(operand) == "vector" ? Tables.Keywords["KEYWORD_VECNEG"] : Tables.Keywords["KEYWORD_NEG"],
                     _   => Tables.Keywords["KEYWORD_INVERT"],
                 };
-                return new Unary(tok.Text, operand, 9, kid);
+                return new Unary(tok.Text, operand, Ir.P_UNARY, kid);
             }
             if (Accept("("))
             {
@@ -226,13 +226,13 @@ namespace TeldeLin.Compiler
                 // Literals above int.MaxValue wrap into the negative range. 0xFFFFFFFF
                 // (4294967295) becomes -1, and 0x80000000 becomes int.MinValue.
                 if (value > int.MaxValue) value -= 1L << 32;
-                return Postfix(new Const(tok.Text!, "int", 11, default, (Tables.Categories["CATEG_TYPE"], Fct.Low32(value), Tables.Types["TYPE_INT"])));
+                return Postfix(new Const(tok.Text!, "int", Ir.P_ATOM, default, (Tables.Categories["CATEG_TYPE"], Fct.Low32(value), Tables.Types["TYPE_INT"])));
             }
             if (tok.Kind == "float")
             {
                 Pos++;
                 int bits = Fct.FloatBits((double)tok.Value!);
-                return Postfix(new Const(tok.Text!, "float", 11, default, (Tables.Categories["CATEG_TYPE"], bits, Tables.Types["TYPE_FLOAT"])));
+                return Postfix(new Const(tok.Text!, "float", Ir.P_ATOM, default, (Tables.Categories["CATEG_TYPE"], bits, Tables.Types["TYPE_FLOAT"])));
             }
             if (tok.Kind == "str")
             {
@@ -263,7 +263,7 @@ namespace TeldeLin.Compiler
                     string name = "." + Tok.Text;
                     Pos++;
                     var field = Fct.FieldFor(name) ?? throw new FctParseError($"no such field {Fct.Repr(name)}", Tok.Line);
-                    node = new Field(node, name, 10, (Tables.Categories["CATEG_FIELD"], 0, field.Id));
+                    node = new Field(node, name, Ir.P_POSTFIX, (Tables.Categories["CATEG_FIELD"], 0, field.Id));
                 }
                 else if (At("["))
                 {
@@ -275,7 +275,7 @@ namespace TeldeLin.Compiler
                     }
                     // Consecutive brackets form one Index, so `a[1][2]` has two indices, and their
                     // count goes to AsArray.
-                    node = new Index(Fct.AsArray(node, idxs.Count), idxs, 10);
+                    node = new Index(Fct.AsArray(node, idxs.Count), idxs, Ir.P_POSTFIX);
                 }
                 else break;
             }
@@ -287,7 +287,7 @@ namespace TeldeLin.Compiler
             // A built-in named constant wins over any variable of the same name.
             if (Fct.Named.TryGetValue(tok.Text!, out var kind))
             {
-                return new Const(tok.Text!, Fct.Plain(kind), 11, default, (Tables.Categories["CATEG_TYPE"], 0, Tables.Types[kind]));
+                return new Const(tok.Text!, Fct.Plain(kind), Ir.P_ATOM, default, (Tables.Categories["CATEG_TYPE"], 0, Tables.Types[kind]));
             }
             var slot = Scope.Lookup(tok.Text!);
             if (slot == null)
@@ -297,7 +297,7 @@ namespace TeldeLin.Compiler
                     throw new FctParseError("undeclared " + Fct.Repr(tok.Text!), tok.Line);
             }
             int cat = slot.IsGlobal ? Tables.Categories["CATEG_GLOBALVAR"] : Tables.Categories["CATEG_LOCALVAR"];
-            return new Var(tok.Text, 11, slot.Offset, slot.IsGlobal, (cat, slot.Offset, Fct.TypeId(slot.TypeName)));
+            return new Var(tok.Text, Ir.P_ATOM, slot.Offset, slot.IsGlobal, (cat, slot.Offset, Fct.TypeId(slot.TypeName)));
         }
 
         public Expr CallOf(string name, Expr? receiver)
@@ -320,26 +320,26 @@ namespace TeldeLin.Compiler
                 // spelling prints it back as float(0x80000000).
                 long value = (uint)bits.Raw!.Value.Item2;
                 if (value >= 1L << 31) value -= 1L << 32;
-                return new Const($"float(0x{(uint)value:X8})", "float", 11, default, (Tables.Categories["CATEG_TYPE"], Fct.Low32(value), Tables.Types["TYPE_FLOAT"]));
+                return new Const($"float(0x{(uint)value:X8})", "float", Ir.P_ATOM, default, (Tables.Categories["CATEG_TYPE"], Fct.Low32(value), Tables.Types["TYPE_FLOAT"]));
             }
 
             // These names skip the library, so they get no arity check and no function id.
             if (name is "push" or "pop" or "popsp" or "popnow" or "during_init")
-                return new Call(name, args, receiver, 10);
+                return new Call(name, args, receiver, Ir.P_POSTFIX);
 
             var fn = Fct.FunctionBySrc(name);
             if (fn == null)
             {
                 // A function without a source name is called by its id: `fn_0x{id}`.
                 if (name.StartsWith("fn_0x", StringComparison.Ordinal))
-                    return new Call(name, args, receiver, 10, Fct.HexToId(name.Substring(5)));
+                    return new Call(name, args, receiver, Ir.P_POSTFIX, Fct.HexToId(name.Substring(5)));
                 throw new FctParseError("no such function " + Fct.Repr(name), Tok.Line);
             }
             if (args.Count != fn.Params.Length)
                 throw new FctParseError($"{name} takes {fn.Params.Length} argument(s), {args.Count} given; the interpreter pops {fn.Params.Length} either way", Tok.Line);
             // Key arguments are retyped only after the argument count matches.
             Fct.RetypeKeyArgs(fn, args);
-            return new Call(name, args, receiver, 10, fn.Id);
+            return new Call(name, args, receiver, Ir.P_POSTFIX, fn.Id);
         }
 
         // `@obj.variable`, or a call made on an object. The receiver is a
@@ -412,7 +412,7 @@ namespace TeldeLin.Compiler
             }
             if (target == null)
                 throw new FctParseError("cannot place " + Fct.Repr(tok.Text!) + " in the receiver's variables", tok.Line);
-            return new UltraVar(recv, tok.Text!, 10, target);
+            return new UltraVar(recv, tok.Text!, Ir.P_POSTFIX, target);
         }
 
         public Expr StringConst(string text)
@@ -426,7 +426,7 @@ namespace TeldeLin.Compiler
             // Backslashes are doubled before quotes are escaped, so the backslashes added for
             // quotes are not doubled again.
             string spelling = "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
-            return new Const(spelling, "string", 11, default, (Tables.Categories["CATEG_TYPE"], offset, Tables.Types["TYPE_STRING"]));
+            return new Const(spelling, "string", Ir.P_ATOM, default, (Tables.Categories["CATEG_TYPE"], offset, Tables.Types["TYPE_STRING"]));
         }
 
         // A quoted string: a `0x` key, a member name resolved to its key, or
@@ -448,7 +448,7 @@ namespace TeldeLin.Compiler
                 if (natural != null && natural.Value != 0)
                     kind = natural.Value;
             }
-            return new Const(text, Fct.PlainKey(kind), 11, id, (Tables.Categories["CATEG_TYPE"], id, kind));
+            return new Const(text, Fct.PlainKey(kind), Ir.P_ATOM, id, (Tables.Categories["CATEG_TYPE"], id, kind));
         }
 
         // A name the body gave no key for is still taken as a member name only
@@ -596,7 +596,7 @@ namespace TeldeLin.Compiler
                     Take(";");
                     // `jumpfalse(cond, label);` becomes an if on the negated condition whose body
                     // is a goto, marked with the JUMPFALSESP opcode.
-                    return new() { new SIf(new Unary("!", cond, 9), new() { new SGoto(label) }, new(), Tables.Keywords["KEYWORD_JUMPFALSESP"]) };
+                    return new() { new SIf(new Unary("!", cond, Ir.P_UNARY), new() { new SGoto(label) }, new(), Tables.Keywords["KEYWORD_JUMPFALSESP"]) };
                 }
                 if (name == "for") return new() { ForStatement() };
                 if (name == "switch")

@@ -19,7 +19,7 @@ public abstract class Expr
     /// Precedence used by the renderer. Defaults in this file are 11 for leaves and during flags,
     /// 10 for index, field, ultra and call, 9 for unary and 5 for binary.
     /// </summary>
-    public int Prec = 11;
+    public int Prec = Ir.P_ATOM;
 
     protected Expr() { }
 }
@@ -29,7 +29,7 @@ public sealed class RawExpr : Expr
 {
     public string Text;
 
-    public RawExpr(string text, int prec = 11, (int, int, int)? raw = null)
+    public RawExpr(string text, int prec = Ir.P_ATOM, (int, int, int)? raw = null)
     {
         Text = text;
         Prec = prec;
@@ -42,7 +42,7 @@ public sealed class Const : Expr
 {
     public object? Value;
 
-    public Const(object? value, string typeName = "", int prec = 11,
+    public Const(object? value, string typeName = "", int prec = Ir.P_ATOM,
         int? key = null, (int, int, int)? raw = null)
     {
         Value = value;
@@ -56,7 +56,7 @@ public sealed class Const : Expr
 /// <summary>Variable, local or global.</summary>
 public sealed class Var : Expr
 {
-    public Var(string name, int prec = 11, int? offset = null,
+    public Var(string name, int prec = Ir.P_ATOM, int? offset = null,
         bool isGlobal = false, (int, int, int)? raw = null,
         int foldedZeros = 0, List<Expr>? foldedIdx = null)
     {
@@ -82,7 +82,7 @@ public sealed class Index : Expr
     /// The base is a single Expr and all dimensions go in Indices, so matrix[i,j] is one node with
     /// two indices.
     /// </summary>
-    public Index(Expr @base, List<Expr> indices, int prec = 10)
+    public Index(Expr @base, List<Expr> indices, int prec = Ir.P_POSTFIX)
     {
         Base = @base;
         Indices = indices;
@@ -95,7 +95,7 @@ public sealed class Field : Expr
 {
     public Expr Owner;
 
-    public Field(Expr owner, string name, int prec = 10, (int, int, int)? raw = null)
+    public Field(Expr owner, string name, int prec = Ir.P_POSTFIX, (int, int, int)? raw = null)
     {
         Owner = owner;
         Name = name;
@@ -109,7 +109,7 @@ public sealed class UltraVar : Expr
 {
     public Expr Receiver;
 
-    public UltraVar(Expr receiver, string name, int prec = 10,
+    public UltraVar(Expr receiver, string name, int prec = Ir.P_POSTFIX,
         (int, int, int)? raw = null,
         int foldedZeros = 0, List<Expr>? foldedIdx = null)
     {
@@ -129,7 +129,7 @@ public sealed class Unary : Expr
     public Expr Operand;
     public int? Kid;
 
-    public Unary(string op, Expr operand, int prec = 9, int? kid = null, string? spelling = null)
+    public Unary(string op, Expr operand, int prec = Ir.P_UNARY, int? kid = null, string? spelling = null)
     {
         Op = op;
         Operand = operand;
@@ -151,7 +151,7 @@ public sealed class Binary : Expr
     /// <summary>
     /// Branch is stored for consumers, and nothing in this class reads it.
     /// </summary>
-    public Binary(string op, Expr left, Expr right, int prec = 5,
+    public Binary(string op, Expr left, Expr right, int prec = Ir.P_CMP,
         int? kid = null, bool branch = false, string? spelling = null)
     {
         Op = op;
@@ -172,7 +172,7 @@ public sealed class Call : Expr
     public int? Fid;
 
     public Call(string name, List<Expr> args, Expr? receiver = null,
-        int prec = 10, int? fid = null)
+        int prec = Ir.P_POSTFIX, int? fid = null)
     {
         Name = name;
         Args = args;
@@ -190,7 +190,7 @@ public sealed class DuringFlag : Expr
     /// <summary>
     /// A null duration means the flag carries no duration operand.
     /// </summary>
-    public DuringFlag(Expr? duration = null, int prec = 11)
+    public DuringFlag(Expr? duration = null, int prec = Ir.P_ATOM)
     {
         Duration = duration;
         Prec = prec;
