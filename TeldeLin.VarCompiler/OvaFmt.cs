@@ -136,15 +136,15 @@ public static class OvaFmt {
         } catch (Exception) {
             return false;
         }
-        if (poolSz != infoSz * 30)
+        if (poolSz != infoSz * VarFileFormat.NAME_ENTRY)
             return false;
         for (long i = 0; i < want.Length; i++) {
             if (got[i] == want[i])
                 continue;
             if (!(poolBase <= i && i < poolBase + poolSz))
                 return false;
-            long entry = poolBase + (i - poolBase) / 30 * 30;
-            long off = (i - poolBase) % 30;
+            long entry = poolBase + (i - poolBase) / VarFileFormat.NAME_ENTRY * VarFileFormat.NAME_ENTRY;
+            long off = (i - poolBase) % VarFileFormat.NAME_ENTRY;
             bool pad = false;
             for (int j = 0; j < off; j++) {
                 if (want[(int)(entry + j)] == 0) {
@@ -182,15 +182,15 @@ public static class OvaFmt {
         var pool = new List<byte>();
         foreach (var g in vf.Variables) {
             byte[] enc = EncodeText(g.Name);
-            int n = Math.Min(enc.Length, 29);
+            int n = Math.Min(enc.Length, VarFileFormat.NAME_ENTRY - 1);
             byte[] kept = g.RawName;
-            if (kept.Length == 30 && FirstFieldEquals(kept, enc, n)) {
+            if (kept.Length == VarFileFormat.NAME_ENTRY && FirstFieldEquals(kept, enc, n)) {
                 pool.AddRange(kept);
                 continue;
             }
             for (int i = 0; i < n; i++)
                 pool.Add(enc[i]);
-            for (int i = n; i < 30; i++)
+            for (int i = n; i < VarFileFormat.NAME_ENTRY; i++)
                 pool.Add(0);
         }
         pool.AddRange(vf.NameTail);
@@ -231,14 +231,14 @@ public static class OvaFmt {
             foreach (var g in vf.Variables) {
                 if (g.EnumText.Length == 0 && g.HelpText.Length == 0)
                     continue;
-                var (cst, hlp, f1) = g.RawInfo2;
+                var (f1, f2, p2) = g.RawInfo2;
                 var (pCst, pHlp) = g.RawPtrs;
                 Prim.PackU32(info2, g.Offset & 0xFFFF_FFFFL);
                 Prim.PackU32(info2, pCst != 0 ? pCst : (g.EnumText.Length > 0 ? 1L : 0));
                 Prim.PackU32(info2, pHlp != 0 ? pHlp : (g.HelpText.Length > 0 ? 1L : 0));
-                Prim.PackU16(info2, cst);
-                Prim.PackU16(info2, hlp);
-                Prim.PackU32(info2, f1);
+                Prim.PackU16(info2, f1);
+                Prim.PackU16(info2, f2);
+                Prim.PackU32(info2, p2);
                 if (g.EnumText.Length > 0) {
                     infoPool.AddRange(EncodeText(g.EnumText));
                     infoPool.Add(0);

@@ -30,7 +30,7 @@ internal static class Prim {
     }
 
     internal static List<string> SplitWhitespace(string s) {
-        var out_ = new List<string>();
+        var words = new List<string>();
         int i = 0, n = s.Length;
         while (i < n) {
             while (i < n && IsSpace(s[i]))
@@ -39,9 +39,9 @@ internal static class Prim {
             while (i < n && !IsSpace(s[i]))
                 i++;
             if (i > start)
-                out_.Add(s[start..i]);
+                words.Add(s[start..i]);
         }
-        return out_;
+        return words;
     }
 
     /// <summary>

@@ -51,7 +51,7 @@ public sealed class GlobalVar {
     public object? Init;
     public string EnumText = "";
     public string HelpText = "";
-    public (long F1, long Cst, long Help) RawInfo2 = (0, 0, 0);
+    public (long F1, long F2, long P2) RawInfo2 = (0, 0, 0);
     public (long Cst, long Help) RawPtrs = (0, 0);
     public byte[] RawName = Array.Empty<byte>();
 
@@ -148,7 +148,7 @@ public static class VarFileFormat {
     /// <summary>Initialiser bytes one element of this type needs.</summary>
     public static int ElemWidth(long typeId) {
         if (typeId == TYPE_MESSAGE)
-            return 52;
+            return Tables.MessageSize;
         return WideTypes.TryGetValue(typeId, out int w) ? w : 4;
     }
 }

@@ -28,10 +28,10 @@ namespace TeldeLin.VarCompiler
         /// </summary>
         private static readonly Dictionary<string, int> Modifiers = new Dictionary<string, int>
         {
-            { "save", 16 },
-            { "saveal", 80 },
-            { "reinit", 32 },
-            { "private", 1 },
+            { "save", VarFileFormat.VF_SAVE },
+            { "saveal", VarFileFormat.VF_SAVE | VarFileFormat.VF_SAVEAL },
+            { "reinit", VarFileFormat.VF_REINIT },
+            { "private", VarFileFormat.VF_PRIVATE },
             { "optim", 256 },
         };
 
@@ -230,7 +230,7 @@ namespace TeldeLin.VarCompiler
             if (Prim.FullMatch(RxBin, t) != null)
             {
                 long v = Prim.ParseInt(t.Substring(2), 2);
-                return negative ? Prim.Neg(v) : (object)v;
+                return negative ? Prim.Neg(v) : v;
             }
             if (Prim.FullMatch(RxFloat, t) != null)
             {
@@ -240,7 +240,7 @@ namespace TeldeLin.VarCompiler
             if (Prim.FullMatch(RxDec, t) != null)
             {
                 long v = Prim.ParseInt(t, 10);
-                return negative ? Prim.Neg(v) : (object)v;
+                return negative ? Prim.Neg(v) : v;
             }
             // Anything else gives null, including an exponent without a dot and a second minus
             // sign.
@@ -278,7 +278,7 @@ namespace TeldeLin.VarCompiler
             }
             // A resolver that returns null leaves the reference without a key, and the caller
             // decides whether that is an error.
-            return resolved == null ? (long?)null : Prim.ToLong(resolved);
+            return resolved == null ? null : Prim.ToLong(resolved);
         }
 
         private static byte[] FromHex(string hex)
@@ -617,13 +617,12 @@ namespace TeldeLin.VarCompiler
                 Match sep = Prim.MatchAt(RxSep, codePart);
                 if (sep != null)
                 {
-                    int intTypeId;
                     // This is the type id of "int" from the table, or 33 when the table has no
                     // such entry.
-                    long sepTypeId = Tables.TypeSrcToId.TryGetValue("int", out intTypeId) ? intTypeId : 33;
+                    long sepTypeId = Tables.TypeSrcToId.TryGetValue("int", out int intTypeId) ? intTypeId : 33;
                     // A separator takes the current address without advancing it, so the next
                     // declaration shares its offset. Its trailing comment is never read.
-                    GlobalVar s = new GlobalVar(address, 1, 0, sepTypeId, 4);
+                    GlobalVar s = new GlobalVar(address, 1, 0, sepTypeId, VarFileFormat.VF_SEP);
                     s.Name = "";
                     s.HelpText = Unescape(sep.Groups["text"].Value);
                     vf.Variables.Add(s);
@@ -703,14 +702,14 @@ namespace TeldeLin.VarCompiler
                     address = Prim.ParseInt(atNote.Groups[1].Value, 16);
                 }
 
-                GlobalVar v2 = new GlobalVar(address, total, dims.Count, typeId, flags);
+                GlobalVar variable = new GlobalVar(address, total, dims.Count, typeId, flags);
                 // Any whole word 'unnamed' in the comment clears the name, even one inside help
                 // text.
-                v2.Name = Prim.Search(RxUnnamed, comment) != null ? "" : decl.Groups["name"].Value;
-                v2.DimSizes = sizes;
+                variable.Name = Prim.Search(RxUnnamed, comment) != null ? "" : decl.Groups["name"].Value;
+                variable.DimSizes = sizes;
                 if (chosen != null)
                 {
-                    v2.EnumText = Unescape(chosen.Groups[1].Value);
+                    variable.EnumText = Unescape(chosen.Groups[1].Value);
                 }
 
                 string initText = Prim.Strip(Prim.GroupOrEmpty(decl, "init"));
@@ -718,11 +717,11 @@ namespace TeldeLin.VarCompiler
                 {
                     (string enumText, object enumConstant) = EnumOf(initText);
                     // An enum initializer replaces any pair list a cst note gave.
-                    v2.EnumText = enumText;
-                    v2.Flags |= 2;
+                    variable.EnumText = enumText;
+                    variable.Flags |= VarFileFormat.VF_ENUM;
                     Match note = Prim.Search(RxInitNote, comment);
                     // An init note wins over the enum's own constant.
-                    v2.Init = note != null ? Value(Prim.Strip(note.Groups[1].Value), typeId, keys, resolveName) : enumConstant;
+                    variable.Init = note != null ? Value(Prim.Strip(note.Groups[1].Value), typeId, keys, resolveName) : enumConstant;
                 }
                 else if (initText.StartsWith("(", StringComparison.Ordinal) && initText.EndsWith(")", StringComparison.Ordinal))
                 {
@@ -741,7 +740,7 @@ namespace TeldeLin.VarCompiler
                         // do not carry.
                         throw new VarParseError(err.Message, lineNumber);
                     }
-                    v2.Init = elements;
+                    variable.Init = elements;
                 }
                 else if (initText.Length > 0)
                 {
@@ -756,13 +755,13 @@ namespace TeldeLin.VarCompiler
                     }
                     // A scalar of count one; but an array keeps the list form
                     // an initializer list implies.
-                    v2.Init = (total == 1 && dims.Count <= 0) ? scalar : (object)new List<object> { scalar };
+                    variable.Init = (total == 1 && dims.Count <= 0) ? scalar : new List<object> { scalar };
                 }
 
                 // An enum with no initializer still carries the pair list.
-                if (v2.EnumText.Length > 0)
+                if (variable.EnumText.Length > 0)
                 {
-                    v2.Flags |= 2;
+                    variable.Flags |= VarFileFormat.VF_ENUM;
                 }
 
                 // Whatever is left of the comment once the known notes are
@@ -782,13 +781,13 @@ namespace TeldeLin.VarCompiler
                 rest = Prim.Strip(RxKeyNote.Replace(rest, ""), " ;");
                 if (help != null)
                 {
-                    v2.HelpText = Unescape(help.Groups[1].Value);
-                    v2.Flags |= 8;
+                    variable.HelpText = Unescape(help.Groups[1].Value);
+                    variable.Flags |= VarFileFormat.VF_HELP;
                 }
                 else if (rest.Length > 0)
                 {
-                    v2.HelpText = Unescape(rest);
-                    v2.Flags |= 8;
+                    variable.HelpText = Unescape(rest);
+                    variable.Flags |= VarFileFormat.VF_HELP;
                 }
                 // A flags note replaces the bits rather than adding to what the
                 // modifier words already set.
@@ -796,15 +795,15 @@ namespace TeldeLin.VarCompiler
                 {
                     // A flags note replaces every bit, including the 2 and 8 set above, so those
                     // bits survive only if the note itself carries them.
-                    v2.Flags = (int)Prim.ParseInt(flagsMatch.Groups[1].Value, 16);
+                    variable.Flags = (int)Prim.ParseInt(flagsMatch.Groups[1].Value, 16);
                 }
 
-                vf.Variables.Add(v2);
+                vf.Variables.Add(variable);
                 // The next declaration starts after this one's header and data: four bytes per
                 // bracketed dimension, plus the element count times the element width, with a
                 // negative count taken as none. With an element width of 4, 'x[2][3]' at 0x100
                 // moves the address to 0x100 + 8 + 24 = 0x120.
-                address = Prim.Add(Prim.Add(v2.Offset, 4L * dims.Count), Prim.Mul(total > 0 ? total : 0L, VarFileFormat.ElemWidth(typeId)));
+                address = Prim.Add(Prim.Add(variable.Offset, 4L * dims.Count), Prim.Mul(total > 0 ? total : 0L, VarFileFormat.ElemWidth(typeId)));
             }
 
             if (declOrder != null)
