@@ -147,7 +147,7 @@ internal static class Batch
                 var row = rows[n];
                 var src = Path.Combine(fctDir!, row.SourceFile);
                 var dst = Path.Combine(ofcOut!, row.Key + ".ofc");
-                if (CompileFunc(src, dst, row, log, fail, out var nodes, out var blob) == false)
+                if (!CompileFunc(src, dst, row, log, fail, out var nodes, out var blob))
                 {
                     funcsFailed++;
                 }
@@ -204,14 +204,14 @@ internal static class Batch
         {
             var line = raw.TrimEnd('\r');
             if (line.Length == 0) continue;
-            var f = line.Split(';');
-            if (f.Length < 2) continue;
+            var fields = line.Split(';');
+            if (fields.Length < 2) continue;
 
-            ParseFuncOptions(f.Length >= 4 ? f[3] : "", out var model, out var refs);
+            ParseFuncOptions(fields.Length >= 4 ? fields[3] : "", out var model, out var refs);
             rows.Add(new PlanRow(
-                f[0].Trim(),
-                f[1].Trim(),
-                f.Length >= 3 ? f[2].Trim() : "",
+                fields[0].Trim(),
+                fields[1].Trim(),
+                fields.Length >= 3 ? fields[2].Trim() : "",
                 model,
                 refs));
         }
@@ -223,19 +223,19 @@ internal static class Batch
         model = null;
         refs = new Dictionary<int, int>();
         // A null separator splits on any whitespace, and runs of whitespace give no empty tokens.
-        var t = extra.Split((char[]?)null, System.StringSplitOptions.RemoveEmptyEntries);
-        for (var i = 0; i < t.Length; i++)
+        var tokens = extra.Split((char[]?)null, System.StringSplitOptions.RemoveEmptyEntries);
+        for (var i = 0; i < tokens.Length; i++)
         {
             // A trailing option with no value is ignored, a later --model overrides an earlier
             // one, and unknown tokens are skipped.
-            if (t[i] == "--model" && i + 1 < t.Length)
+            if (tokens[i] == "--model" && i + 1 < tokens.Length)
             {
-                model = Key(t[++i]);
+                model = Key(tokens[++i]);
                 continue;
             }
-            if (t[i] == "--ref" && i + 1 < t.Length)
+            if (tokens[i] == "--ref" && i + 1 < tokens.Length)
             {
-                var pair = t[++i];
+                var pair = tokens[++i];
                 var eq = pair.IndexOf('=');
                 // A pair without '=', or starting with it, is silently dropped. A repeated key
                 // keeps its last model.

@@ -89,8 +89,8 @@ public static class Program
         if (args.Length != 3) { Console.Error.Write(Usage); return 2; }
 
         var source = args[1];
-        var blob = Cp1252.ReadFileText(source);
-        var file = VarParse.Parse(blob, Path.GetFileNameWithoutExtension(source));
+        var text = Cp1252.ReadFileText(source);
+        var file = VarParse.Parse(text, Path.GetFileNameWithoutExtension(source));
         var ova = OvaFmt.Write(file);
 
         WriteOut(args[2], ova);

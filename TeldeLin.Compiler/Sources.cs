@@ -104,12 +104,12 @@ public static class Sources
         foreach (string line in File.ReadAllLines(path))
         {
             // Split as a batch plan is, so a plan serves as a key table.
-            string[] f = line.Split(';');
-            if (f.Length < 2)
+            string[] fields = line.Split(';');
+            if (fields.Length < 2)
                 continue;
-            int key = HexKey(f[0]) ?? throw new InvalidOperationException(
-                $"{path}: '{f[0].Trim()}' is not a hex key");
-            string name = f[1].Trim();
+            int key = HexKey(fields[0]) ?? throw new InvalidOperationException(
+                $"{path}: '{fields[0].Trim()}' is not a hex key");
+            string name = fields[1].Trim();
             if (name.EndsWith(".fct", StringComparison.OrdinalIgnoreCase))
                 name = name[..^4];
             if (!table.ByName.TryGetValue(name, out var list))
