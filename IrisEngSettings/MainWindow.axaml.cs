@@ -109,7 +109,7 @@ public partial class MainWindow : Window
 
     private ShowAs CurrentShowAs => _showAs.SelectedItem as ShowAs ?? ShowAs.BorderlessFullscreen;
 
-    private Adapter? Current => _adapter.SelectedItem as Adapter;
+    private Adapter? CurrentAdapter => _adapter.SelectedItem as Adapter;
 
     private void RendererChanged()
     {
@@ -317,7 +317,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void RebuildModes()
     {
-        Adapter? a = Current;
+        Adapter? a = CurrentAdapter;
         if (a == null)
             return;
 
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
         if (_loading)
             return;
 
-        Adapter? a = Current;
+        Adapter? a = CurrentAdapter;
         if (a == null)
             return;
 
@@ -407,15 +407,15 @@ public partial class MainWindow : Window
     /// </summary>
     private void LoadExisting()
     {
-        int? adapter = Settings.ReadDisplayValue("adapter");
-        int? mode = Settings.ReadDisplayValue("mode");
-        int? depth = Settings.ReadDisplayValue("zbuffer");
-        int? mipMapping = Settings.ReadDisplayValue("mipmapping");
-        int? windowed = Settings.ReadDisplayValue("windowed");
-        int? borderless = Settings.ReadDisplayValue("borderless");
-        int? width = Settings.ReadDisplayValue("width");
-        int? height = Settings.ReadDisplayValue("height");
-        int? refresh = Settings.ReadDisplayValue("refresh");
+        int? adapter = Settings.ReadDisplayValue(Settings.VideoAdapter);
+        int? mode = Settings.ReadDisplayValue(Settings.Mode);
+        int? depth = Settings.ReadDisplayValue(Settings.ZBufferDepth);
+        int? mipMapping = Settings.ReadDisplayValue(Settings.MipMapping);
+        int? windowed = Settings.ReadDisplayValue(Settings.Windowed);
+        int? borderless = Settings.ReadDisplayValue(Settings.Borderless);
+        int? width = Settings.ReadDisplayValue(Settings.Width);
+        int? height = Settings.ReadDisplayValue(Settings.Height);
+        int? refresh = Settings.ReadDisplayValue(Settings.Refresh);
 
         // These are what Save() falls back on and carries to the file.
         _keptDepth = depth ?? 0;
@@ -437,8 +437,8 @@ public partial class MainWindow : Window
 
         // Matched by the adapter's ordinal; an ordinal the backend no longer lists falls back to
         // the first screen, which Populate has already made sure exists.
-        Adapter first = _adapters.FirstOrDefault(a => a.Ordinal == (adapter ?? 0)) ?? _adapters[0];
-        _adapter.SelectedItem = first;
+        Adapter selected = _adapters.FirstOrDefault(a => a.Ordinal == (adapter ?? 0)) ?? _adapters[0];
+        _adapter.SelectedItem = selected;
 
         _showAs.SelectedItem = ShowAs.FromIni(windowed, borderless);
 
@@ -501,7 +501,7 @@ public partial class MainWindow : Window
         {
             // Matched against the selected screen's own formats, so a format it does not report
             // leaves the first one selected.
-            DepthFormat? f = first.DepthFormats.FirstOrDefault(x => (int)x.Value == depth);
+            DepthFormat? f = selected.DepthFormats.FirstOrDefault(x => (int)x.Value == depth);
             if (f != null)
                 _depth.SelectedItem = f;
         }
@@ -530,7 +530,7 @@ public partial class MainWindow : Window
 
     private void Save()
     {
-        Adapter? a = Current;
+        Adapter? a = CurrentAdapter;
         ShowAs show = CurrentShowAs;
         if (a == null)
         {

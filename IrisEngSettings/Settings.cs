@@ -13,8 +13,7 @@ internal static class Settings
     private const string DisplaySection = "display";
     private const string RenderSection = "render";
     /// <summary>
-    /// Appended keys are padded to this width. The same value 10 is also the default decimal base
-    /// in ParseNumber and the hex letter offset in IsDigit, so changing it changes parsing.
+    /// Appended keys are padded to this width.
     /// </summary>
     private const int KeyColumn = 10;
 
@@ -156,7 +155,7 @@ internal static class Settings
         if (text.Length == 0)
             return null;
 
-        int numberBase = KeyColumn;
+        int numberBase = 10;
         if (text.Length > 2 && text[0] == '0' && (text[1] == 'x' || text[1] == 'X'))
         {
             numberBase = 16;
@@ -195,9 +194,9 @@ internal static class Settings
         if (c >= '0' && c <= '9')
             value = c - '0';
         else if (c >= 'a' && c <= 'f')
-            value = c - 'a' + KeyColumn;
+            value = c - 'a' + 10;
         else if (c >= 'A' && c <= 'F')
-            value = c - 'A' + KeyColumn;
+            value = c - 'A' + 10;
         else
             return false;
 
