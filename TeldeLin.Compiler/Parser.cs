@@ -354,26 +354,26 @@ namespace TeldeLin.Compiler
                 return CallOf(tok.Text!, recv);
 
             string name = tok.Text!;
-            int save = Pos;
+            int ahead = Pos;
             string? compound = null;   // `@a[0].x`, read as one member name.
-            int compoundAt = save;
+            int compoundAt = ahead;
             while (true)
             {
-                if (Tokens[save].Text == "[" && Tokens[save + 1].Kind == "int" && Tokens[save + 2].Text == "]")
+                if (Tokens[ahead].Text == "[" && Tokens[ahead + 1].Kind == "int" && Tokens[ahead + 2].Text == "]")
                 {
-                    name += "[" + Tokens[save + 1].Text + "]";
-                    save += 3;
+                    name += "[" + Tokens[ahead + 1].Text + "]";
+                    ahead += 3;
                 }
-                else if (Tokens[save].Text == "." && Tokens[save + 1].Kind == "ident")
+                else if (Tokens[ahead].Text == "." && Tokens[ahead + 1].Kind == "ident")
                 {
-                    name += "." + Tokens[save + 1].Text;
-                    save += 2;
+                    name += "." + Tokens[ahead + 1].Text;
+                    ahead += 2;
                 }
                 else break;
                 // Only the longest accessor chain is remembered, so `a[0]` alone is never tried
                 // when `a[0].x` follows.
                 compound = name;
-                compoundAt = save;
+                compoundAt = ahead;
             }
 
             (int, int, int)? target = null;

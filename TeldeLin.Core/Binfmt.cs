@@ -122,7 +122,7 @@ public sealed class Script
         // DbgNodes may be shorter than Nodes
         if (index >= DbgNodes.Count) return null;
         int l = DbgNodes[index].LParam;
-        return l == -1 || l == -1 ? (int?)null : l;
+        return l == -1 ? null : l;
     }
 }
 
@@ -214,14 +214,14 @@ public static class Binfmt
         for (int i = 0; i < n; i++)
         {
             int off = i * LocalSize;
-            int idx = raw[off] | (raw[off + 1] << 8) | (raw[off + 2] << 16) | (raw[off + 3] << 24);
-            int typ = raw[off + 4] | (raw[off + 5] << 8) | (raw[off + 6] << 16) | (raw[off + 7] << 24);
+            int offset = raw[off] | (raw[off + 1] << 8) | (raw[off + 2] << 16) | (raw[off + 3] << 24);
+            int typeId = raw[off + 4] | (raw[off + 5] << 8) | (raw[off + 6] << 16) | (raw[off + 7] << 24);
             int nameStart = off + 8;
             int e = nameStart;
             // A name with no NUL within 30 bytes is cut at 30 bytes.
             int limit = nameStart + MaxLenVar;
             while (e < limit && raw[e] != 0) e++;
-            vars.Add(new LocalVar(idx, typ, Cp1252.GetStringReplace(raw, nameStart, e - nameStart)));
+            vars.Add(new LocalVar(offset, typeId, Cp1252.GetStringReplace(raw, nameStart, e - nameStart)));
         }
         return vars;
     }
@@ -235,11 +235,11 @@ public static class Binfmt
     {
         var r = new Reader(data);
         int localStackSize = r.I32();
-        // Used as a byte length, not a record count. It must be a multiple of NodeSize.
-        int nodeCount = r.I32();
+        // A byte length, which must be a multiple of NodeSize.
+        int nodeBytes = r.I32();
 
         // nodes
-        var nodes = DecodeNodes(r.Take(nodeCount), 0);
+        var nodes = DecodeNodes(r.Take(nodeBytes), 0);
 
         // debug record: one Node-format record per node, in the same order;
         // may be absent
