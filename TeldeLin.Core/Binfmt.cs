@@ -271,7 +271,7 @@ public static class Binfmt
 
         // Whatever is left over is not parsed.
 
-        var script = new Script(nodes)
+        return new Script(nodes)
         {
             Strings = strings,
             Locals = locals,
@@ -279,6 +279,5 @@ public static class Binfmt
             Name = name,
             DbgNodes = dbgNodes
         };
-        return script;
     }
 }

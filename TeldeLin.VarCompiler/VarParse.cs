@@ -439,7 +439,7 @@ namespace TeldeLin.VarCompiler
                 {
                     constant = (val.IndexOf('.') >= 0 || val.IndexOf('e') >= 0 || val.IndexOf('E') >= 0)
                         ? (object)Prim.ParseDouble(val)
-                        : (object)Prim.ParseInt(val, 10);
+                        : Prim.ParseInt(val, 10);
                 }
                 count += 1;
             }
