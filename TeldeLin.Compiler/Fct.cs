@@ -494,7 +494,7 @@ public static class Fct
     };
 
     /// <summary>Null-reference constant names and the type each stands for.</summary>
-    public static readonly Dictionary<string, string> Named = new () { ["nobody"] = "TYPE_GAMEOBJECT", ["nonet"] = "TYPE_NETWORK", ["nofunc"] = "TYPE_FUNCTIONREF" };
+    public static readonly Dictionary<string, string> NullConstants = new () { ["nobody"] = "TYPE_GAMEOBJECT", ["nonet"] = "TYPE_NETWORK", ["nofunc"] = "TYPE_FUNCTIONREF" };
 
     /// <summary>Type word to the prefix of its compound-assignment opcodes.</summary>
     public static readonly Dictionary<string, string> AffectPrefix = new () { ["vector"] = "VEC", ["message"] = "MSG", ["text"] = "TEXT", ["messageid"] = "MSGID", ["trigger"] = "TRIGGER" };

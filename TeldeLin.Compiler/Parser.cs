@@ -285,7 +285,7 @@ namespace TeldeLin.Compiler
         public Expr NameOf(Token tok)
         {
             // A built-in named constant wins over any variable of the same name.
-            if (Fct.Named.TryGetValue(tok.Text!, out var kind))
+            if (Fct.NullConstants.TryGetValue(tok.Text!, out var kind))
             {
                 return new Const(tok.Text!, Fct.Plain(kind), Ir.P_ATOM, default, (Tables.Categories["CATEG_TYPE"], 0, Tables.Types[kind]));
             }
